@@ -11,8 +11,8 @@ namespace NoSelfDestructOnQuit
     {
         private void Awake()
         {
-            Harmony.CreateAndPatchAll(typeof(Patch_TryQuit));
-            Harmony.CreateAndPatchAll(typeof(Patch_Start));
+            new Harmony("BELMEMEX.noselfdestructonquit").CreateClassProcessor(typeof(Patch_TryQuit)).Patch();
+            new Harmony("BELMEMEX.noselfdestructonquit").CreateClassProcessor(typeof(Patch_Start)).Patch();
         }
     }
 

@@ -1,0 +1,62 @@
+// Stand-in for the Unity engine's textures and sprites: a texture holds its pixels.
+namespace UnityEngine
+{
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+
+    public enum FilterMode { Point, Bilinear, Trilinear }
+
+    public enum TextureWrapMode { Repeat, Clamp }
+
+    public enum SpriteMeshType { FullRect, Tight }
+
+    public class Texture : Object
+    {
+        public virtual int width { get; protected set; }
+        public virtual int height { get; protected set; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public TextureWrapMode wrapMode { get; set; }
+    }
+
+    public sealed class Texture2D : Texture
+    {
+        internal Color32[] pixels;
+
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
+
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
+        {
+            Reinitialize(width, height);
+        }
+
+        public bool Reinitialize(int width, int height)
+        {
+            this.width = width;
+            this.height = height;
+            pixels = new Color32[width * height];
+            return true;
+        }
+
+        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
+
+        public void SetPixels32(Color32[] colors) => pixels = (Color32[])colors.Clone();
+
+        public Color GetPixel(int x, int y) => pixels[y * width + x];
+
+        public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
+
+        public void Apply() { }
+
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
+    }
+
+    public sealed class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public Vector2 pivot { get; private set; }
+        public float pixelsPerUnit { get; private set; }
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight) =>
+            new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+    }
+}
