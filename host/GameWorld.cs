@@ -30,6 +30,8 @@ namespace Host
             Pause.exitSprite.name = "exit";
 
             new GameObject("Minigames").AddComponent<MinigameBase>();
+            new GameObject("World").AddComponent<WorldGeneration>();
+            new GameObject("Settings Menu").AddComponent<SettingsMenu>();
         }
 
         /// <summary>Runs a typed line in the game console, once the game has one.</summary>

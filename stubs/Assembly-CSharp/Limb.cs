@@ -1,0 +1,8 @@
+// Stand-in for the game's limbs: a body part with its injuries.
+using UnityEngine;
+
+public class Limb : MonoBehaviour
+{
+    public Body body;
+    public int shrapnel;
+}
