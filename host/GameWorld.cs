@@ -1,4 +1,5 @@
 // The game objects that the plugins expect, as the game would have them in a running world.
+using KrokoshaCasualtiesMP;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -15,6 +16,7 @@ namespace Host
         public static void Create()
         {
             var body = new GameObject("Player").AddComponent<Body>();
+            body.gameObject.AddComponent<PantSound>().painSounds = new[] { AudioClip.Create("pain1", 1, 1, 44100, false), AudioClip.Create("pain2", 1, 1, 44100, false) };
             Camera = new GameObject("Main Camera").AddComponent<PlayerCamera>();
             Camera.body = body;
             Backpack = new GameObject("Backpack").AddComponent<Container>();
@@ -32,6 +34,7 @@ namespace Host
             new GameObject("Minigames").AddComponent<MinigameBase>();
             new GameObject("World").AddComponent<WorldGeneration>();
             new GameObject("Settings Menu").AddComponent<SettingsMenu>();
+            Session.StartHost(body);
         }
 
         /// <summary>Runs a typed line in the game console, once the game has one.</summary>

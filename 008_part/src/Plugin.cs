@@ -10,7 +10,7 @@ using ClientMain = KrokoshaCasualtiesMP.ClientMain;
 using ServerMain = KrokoshaCasualtiesMP.ServerMain;
 
 [BepInPlugin("com.modder.vforwhiningmp", "V for Whining Multiplayer", "1.1.0")]
-[BepInDependency("Fenvalix_G.VforWhining", BepInDependency.DependencyFlags.HardDependency)]
+[BepInDependency("Kestrel_M.VforWhining", BepInDependency.DependencyFlags.HardDependency)]
 [BepInDependency("KrokoshaCasualtiesMP", BepInDependency.DependencyFlags.HardDependency)]
 public class Plugin : BaseUnityPlugin
 {

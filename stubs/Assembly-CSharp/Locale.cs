@@ -5,6 +5,12 @@ public class Locale
 {
     public static Language currentLang = new Language();
 
+    /// <summary>Loads the chosen language afresh, as the game does when its settings menu starts.</summary>
+    public static void LoadLanguage()
+    {
+        currentLang = new Language();
+    }
+
     /// <summary>The text of a key in the loaded language, or the key itself when it has none.</summary>
     public static string GetOther(string str)
     {

@@ -66,6 +66,7 @@ public class SettingsMenu : MonoBehaviour
     /// <summary>The game builds its settings from the defaults once its settings menu starts.</summary>
     public void Start()
     {
+        Locale.LoadLanguage();
         if (Settings.settings == null) Settings.settings = Settings.DefaultSettings();
     }
 }

@@ -1,0 +1,103 @@
+// Not part of the multiplayer mod: the session that the host program and the tests run in this
+// process, and their side of the wire.
+//   Session.StartHost(body)            host a session: the server plus the local player (id 0).
+//   Session.StartClient(body, id)      join a remote host (id 0) as the local player with that id.
+//   Session.AddRemotePlayer(id, body)  a player of the other side, with its body in this world;
+//   Session.RemovePlayer(id)           and gone again.
+//   Session.Deliver(from, writer)      a message the other side sends: from a remote client to this
+//                                      host's server handlers, or from the remote host to this
+//                                      client's handlers. Build it with Net.CreateWriter(msgId).
+//   Session.Sent                       what this process sent to the other side (To, MsgId, Reader()).
+//   Session.Stop()                     leave the session: no players, nothing running.
+using System.Collections.Generic;
+using LiteNetLib;
+using LiteNetLib.Utils;
+
+namespace KrokoshaCasualtiesMP
+{
+    public static class Session
+    {
+        /// <summary>The client id of a session's host player.</summary>
+        public const ushort HostId = 0;
+
+        public static List<SentMessage> Sent { get; } = new List<SentMessage>();
+
+        public static NetPlayer StartHost(Body localBody, string name = "Host")
+        {
+            Stop();
+            KrokoshaScavMultiplayer.is_server = true;
+            return StartLocal(localBody, HostId, name);
+        }
+
+        public static NetPlayer StartClient(Body localBody, ushort localId, string name = "Player")
+        {
+            Stop();
+            KrokoshaScavMultiplayer.is_server = false;
+            return StartLocal(localBody, localId, name);
+        }
+
+        public static NetPlayer AddRemotePlayer(ushort id, Body body, string name = null) =>
+            Add(new NetPlayer { clientId = id, body = body, playername = name ?? "Player " + id });
+
+        public static void RemovePlayer(ushort id)
+        {
+            NetPlayer player = NetPlayer.GetNetPlayerFromClientId(id);
+            if (player == null) return;
+            NetPlayer.ClientIdToPlayerDict.Remove(player.clientId);
+            if (player == NetPlayer.LOCAL_PLAYER) NetPlayer.LOCAL_PLAYER = null;
+        }
+
+        public static void Deliver(ushort from, NetDataWriter message)
+        {
+            if (Net.running) Net.Receive(KrokoshaScavMultiplayer.is_server, from, message.CopyData());
+        }
+
+        public static void Stop()
+        {
+            foreach (knetid id in new List<knetid>(NetPlayer.ClientIdToPlayerDict.Keys)) RemovePlayer(id);
+            KrokoshaScavMultiplayer.network_system_is_running = false;
+            KrokoshaScavMultiplayer.is_server = false;
+            Sent.Clear();
+        }
+
+        private static NetPlayer StartLocal(Body body, ushort id, string name)
+        {
+            NetPlayer.LOCAL_PLAYER = Add(new NetPlayer { clientId = id, body = body, playername = name, is_local = true });
+            KrokoshaScavMultiplayer.network_system_is_running = true;
+            return NetPlayer.LOCAL_PLAYER;
+        }
+
+        private static NetPlayer Add(NetPlayer player)
+        {
+            NetPlayer.ClientIdToPlayerDict[player.clientId] = player;
+            return player;
+        }
+    }
+
+    /// <summary>A message sent to the other side of the wire.</summary>
+    public sealed class SentMessage
+    {
+        internal SentMessage(knetid to, DeliveryMethod method, byte[] data)
+        {
+            To = to.id;
+            Method = method;
+            Data = data;
+        }
+
+        public ushort To { get; }
+
+        public DeliveryMethod Method { get; }
+
+        public byte[] Data { get; }
+
+        public ushort MsgId => new NetDataReader(Data).GetUShort();
+
+        /// <summary>Reads the payload, after the message id.</summary>
+        public NetDataReader Reader()
+        {
+            var reader = new NetDataReader(Data);
+            reader.GetUShort();
+            return reader;
+        }
+    }
+}
