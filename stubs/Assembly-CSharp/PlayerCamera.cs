@@ -12,6 +12,7 @@ public class PlayerCamera : MonoBehaviour
     public Item dragItem;
     public GameObject tradeMenu;
     public GameObject craftingPanel;
+    public RectTransform radialMenu;
 
     private void Awake()
     {
@@ -21,10 +22,24 @@ public class PlayerCamera : MonoBehaviour
     private void Update()
     {
         HandleInput();
+        HandleRadialMenu();
+        HandleTradeMenu();
     }
 
     public void HandleInput()
     {
+    }
+
+    /// <summary>Places the radial menu over the player's body on screen.</summary>
+    public void HandleRadialMenu()
+    {
+        if (radialMenu != null && body != null) radialMenu.anchoredPosition = body.transform.position - transform.position;
+    }
+
+    /// <summary>While the trade menu is open, places the radial menu it shares over the player's body.</summary>
+    public void HandleTradeMenu()
+    {
+        if (radialMenu != null && body != null && tradeMenu != null && tradeMenu.activeInHierarchy) radialMenu.anchoredPosition = body.transform.position - transform.position;
     }
 
     /// <summary>Redraws the open container's slots from its items.</summary>

@@ -1,0 +1,144 @@
+using System.Collections.Generic;
+using System.Linq;
+using Host;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Mods.Tests
+{
+    [Collection("Game")]
+    public class InventoryVisibilityFixTests
+    {
+        private static readonly string[] Names = { "inventoryedgefix", "inventoryedgefixthreshold", "inventoryedgefixoffset", "inventoryedgefixmovebuttons" };
+
+        private static int Count(List<Setting> settings, string name) => settings.Count(s => s.name == name);
+
+        [Fact]
+        public void OptionsAreAddedOnceWithFallbackTextsAndLegacyDefaultsReset()
+        {
+            foreach (string name in Names) Assert.Equal(1, Count(Settings.settings, name));
+            List<Setting> rebuilt = Settings.DefaultSettings();
+            foreach (string name in Names) Assert.Equal(1, Count(rebuilt, name));
+            Assert.Equal("2%", Settings.Get<SettingFloat>("inventoryedgefixthreshold").formatValue(0.02f));
+
+            Assert.Equal("Inventory Edge Fix", Locale.GetOther("gamesetinventoryedgefix"));
+            Assert.Equal("Maximum upward inventory offset in UI pixels.", Locale.GetOther("gamesetinventoryedgefixoffsetdsc"));
+            Locale.currentLang.other["gamesetinventoryedgefix"] = "Randfix";
+            Assert.Equal("Randfix", Locale.GetOther("gamesetinventoryedgefix"));
+            Locale.currentLang.other.Remove("gamesetinventoryedgefix");
+
+            // A list loaded before the plugin started (its options saved by an older version).
+            List<Setting> saved = Settings.settings;
+            System.Reflection.MethodInfo register = Game.Plugin("com.meldefen.inventoryvisibilityfix")
+                .GetType("InventoryVisibilityFix.ModSettings").GetMethod("RegisterIfSettingsLoaded");
+            try
+            {
+                float[] Loaded(float threshold, float offset)
+                {
+                    Settings.settings = new List<Setting>
+                    {
+                        new SettingFloat { name = "inventoryedgefixthreshold", value = threshold },
+                        new SettingFloat { name = "inventoryedgefixoffset", value = offset }
+                    };
+                    register.Invoke(null, null);
+                    register.Invoke(null, null);
+                    Assert.Equal(4, Settings.settings.Count);
+                    return new[] { Settings.Get<SettingFloat>("inventoryedgefixthreshold").value, Settings.Get<SettingFloat>("inventoryedgefixoffset").value };
+                }
+
+                Assert.Equal(new[] { 0.02f, 150f }, Loaded(0.25f, 200f));
+                Assert.Equal(new[] { 0.05f, 500f }, Loaded(0.3f, 900f));
+                Assert.Equal(new[] { 0.03f, 80f }, Loaded(0.03f, 80f));
+            }
+            finally
+            {
+                Settings.settings = saved;
+            }
+        }
+
+        [Fact]
+        public void MenuIsLiftedInTheBottomEdgeZoneWithoutStacking()
+        {
+            PlayerCamera camera = GameWorld.Camera;
+            var menu = new GameObject("Radial Menu", typeof(RectTransform)).GetComponent<RectTransform>();
+            var trade = new GameObject("Trade Menu");
+            camera.radialMenu = menu;
+            try
+            {
+                float Placed(float playerY)
+                {
+                    camera.body.transform.position = new Vector3(0f, playerY);
+                    Engine.Run(0.2f);
+                    return menu.anchoredPosition.y - playerY;
+                }
+
+                // The zone is 2% of the 1000-unit map: 20 units above the bottom at -500.
+                Assert.Equal(0f, Placed(-470f));
+                Assert.Equal(112.5f, Placed(-495f), 3);
+                camera.tradeMenu = trade;
+                Assert.Equal(112.5f, Placed(-495f), 3);
+                Assert.Equal(150f, Placed(-500f), 3);
+                camera.tradeMenu = null;
+
+                Settings.Get<SettingBool>("inventoryedgefix").value = false;
+                Assert.Equal(0f, Placed(-495f));
+            }
+            finally
+            {
+                Settings.Get<SettingBool>("inventoryedgefix").value = true;
+                camera.body.transform.position = Vector3.zero;
+                camera.tradeMenu = null;
+                camera.radialMenu = null;
+                Object.Destroy(menu.gameObject);
+                Object.Destroy(trade);
+            }
+        }
+
+        [Fact]
+        public void SaveButtonsMoveApartWhileThePanelIsOpen()
+        {
+            PlayerCamera camera = GameWorld.Camera;
+            var panel = new GameObject("Save Panel");
+            float[] xs = { 40f, -100f, 100f };
+            RectTransform[] buttons = xs.Select(x =>
+            {
+                var button = new GameObject("Button", typeof(RectTransform), typeof(Button)).GetComponent<RectTransform>();
+                button.SetParent(panel.transform);
+                button.anchoredPosition = new Vector2(x, -20f);
+                return button;
+            }).ToArray();
+            camera.radialMenu = new GameObject("Radial Menu", typeof(RectTransform)).GetComponent<RectTransform>();
+            WorldGeneration.world.savePanel = panel;
+            SettingBool move = Settings.Get<SettingBool>("inventoryedgefixmovebuttons");
+            try
+            {
+                string Xs()
+                {
+                    Engine.Frame();
+                    return string.Join(",", buttons.Select(b => b.anchoredPosition.x));
+                }
+
+                Assert.Equal("40,-100,100", Xs());
+                move.value = true;
+                Assert.Equal("40,-250,250", Xs());
+                Assert.Equal("40,-250,250", Xs());
+                panel.SetActive(false);
+                Assert.Equal("40,-100,100", Xs());
+                panel.SetActive(true);
+                Assert.Equal("40,-250,250", Xs());
+                move.value = false;
+                Assert.Equal("40,-100,100", Xs());
+            }
+            finally
+            {
+                move.value = false;
+                Engine.Frame();
+                WorldGeneration.world.savePanel = null;
+                Object.Destroy(camera.radialMenu.gameObject);
+                camera.radialMenu = null;
+                Object.Destroy(panel);
+            }
+        }
+    }
+}
