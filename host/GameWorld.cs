@@ -1,4 +1,5 @@
 // The game objects that the plugins expect, as the game would have them in a running world.
+using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -12,9 +13,14 @@ namespace Host
 
         public static Container Backpack { get; private set; }
 
+        public static ConsoleScript GameConsole { get; private set; }
+
         public static void Create()
         {
             var body = new GameObject("Player").AddComponent<Body>();
+            body.talker = body.gameObject.AddComponent<Talker>();
+            body.talker.body = body;
+            body.talker.text = body.gameObject.AddComponent<TextMeshPro>();
             Camera = new GameObject("Main Camera").AddComponent<PlayerCamera>();
             Camera.body = body;
             Backpack = new GameObject("Backpack").AddComponent<Container>();
@@ -32,12 +38,14 @@ namespace Host
             new GameObject("Minigames").AddComponent<MinigameBase>();
             new GameObject("World").AddComponent<WorldGeneration>();
             new GameObject("Settings Menu").AddComponent<SettingsMenu>();
+            GameConsole = new GameObject("Console").AddComponent<ConsoleScript>();
         }
 
-        /// <summary>Runs a typed line in the game console, once the game has one.</summary>
+        /// <summary>Runs a typed line in the game console.</summary>
         public static void RunConsoleLine(string line)
         {
             Debug.Log("> " + line);
+            GameConsole.RunLine(line);
         }
     }
 }

@@ -14,6 +14,7 @@ namespace Host
         public static void Main()
         {
             Directory.SetCurrentDirectory(AppContext.BaseDirectory);
+            Directory.CreateDirectory("BepInEx/plugins/animalese"); // 001's voice clips (none here)
             bool quit = false;
             Application.quitting += () => quit = true;
             GameWorld.Create();

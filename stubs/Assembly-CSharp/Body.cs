@@ -4,6 +4,7 @@ using UnityEngine;
 public class Body : MonoBehaviour
 {
     public bool alive = true;
+    public Talker talker;
 
     /// <summary>Blows the body up, as the game does when a player quits from the pause menu.</summary>
     public void SelfDestruct()

@@ -19,6 +19,7 @@ namespace Mods.Tests
         {
             Directory.SetCurrentDirectory(AppContext.BaseDirectory);
             if (Directory.Exists("BepInEx/config")) Directory.Delete("BepInEx/config", true);
+            AnimaleseTests.WriteVoices();
             GameWorld.Create();
             Chainloader.Start();
             Engine.Frame();
