@@ -4,6 +4,7 @@ using UnityEngine;
 public class Body : MonoBehaviour
 {
     public bool alive = true;
+    public Talker talker;
     public bool conscious = true;
     /// <summary>Time left of eating (or another busy action); counts down each frame.</summary>
     public float eatTime;
