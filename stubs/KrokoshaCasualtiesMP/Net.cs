@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx;
 using LiteNetLib;
 using LiteNetLib.Utils;
 using UnityEngine;
@@ -22,34 +21,6 @@ namespace KrokoshaCasualtiesMP
         public static implicit operator knetid(ushort id) => new knetid(id);
 
         public override string ToString() => id.ToString();
-    }
-
-    /// <summary>The mod's own plugin: its session state and the simple messages.</summary>
-    [BepInPlugin("KrokoshaCasualtiesMP", "KrokoshaCasualtiesMP", "1.0.0")]
-    public class KrokoshaScavMultiplayer : BaseUnityPlugin
-    {
-        public delegate void KrokoshaHandleNamedMessageDelegate(knetid clientId, ref NetDataReader reader);
-
-        public static bool network_system_is_running;
-        public static bool is_server;
-
-        /// <summary>Sends a message that is only its id.</summary>
-        public static void Client_SendSimpleMessageToServer(ref ushort msgId)
-        {
-            NetDataWriter writer = Net.CreateWriter(msgId);
-            DeliveryMethod method = DeliveryMethod.ReliableOrdered;
-            Net.Client_Send(ref method, ref writer);
-        }
-
-        /// <summary>Sends every client a message of its id and one ushort.</summary>
-        public static void Server_SendRelayMessageToClients(ref ushort msgId, ushort value)
-        {
-            NetDataWriter writer = Net.CreateWriter(msgId);
-            writer.Put(value);
-            DeliveryMethod method = DeliveryMethod.ReliableOrdered;
-            IEnumerable<knetid> clients = ServerMain.AllClientIds;
-            Net.Server_SendToClients(ref method, ref writer, ref clients);
-        }
     }
 
     /// <summary>
@@ -125,17 +96,54 @@ namespace KrokoshaCasualtiesMP
         }
     }
 
+    /// <summary>The delivery the mod sends with.</summary>
+    public static class DS
+    {
+        public static DeliveryMethod RELIABLE = DeliveryMethod.ReliableOrdered;
+    }
+
+    /// <summary>Strings (long ones when large) and ids on the wire.</summary>
+    public static class MyLiteNetLibExtensions
+    {
+        public static void Put(this NetDataWriter writer, string value, bool large)
+        {
+            if (large) writer.PutLargeString(value);
+            else writer.Put(value);
+        }
+
+        public static void Get(this NetDataReader reader, out string value, bool large) =>
+            value = large ? reader.GetLargeString() : reader.GetString();
+
+        public static void Get(this NetDataReader reader, out knetid value) => value = new knetid(reader.GetUShort());
+    }
+
+    /// <summary>The server's side: its receivers, its clients and its measures (updated each frame).</summary>
     public static class ServerMain
     {
+        public static double AVERAGE_PING;
+        public static int CURRENT_TPS;
+        public static int CURRENT_FPS;
+        public static int AVG_CONNECTION_QUALITY = 100;
+
         public static void RegisterServerReceiver(ushort msgId, KrokoshaScavMultiplayer.KrokoshaHandleNamedMessageDelegate handler) =>
             Net.RegisterServerReceiver(msgId, handler);
 
         /// <summary>Every player's id, the host's own first.</summary>
         internal static List<knetid> AllClientIds => NetPlayer.ClientIdToPlayerDict.Keys.OrderBy(k => k.id).ToList();
+
+        /// <summary>The remote clients of this host.</summary>
+        public static List<knetid> AllClientIdsExceptHost =>
+            KrokoshaScavMultiplayer.is_server ? AllClientIds.Where(k => NetPlayer.LOCAL_PLAYER == null || k.id != NetPlayer.LOCAL_PLAYER.clientId.id).ToList() : new List<knetid>();
     }
 
+    /// <summary>The client's side: its receivers and what it measures of the server.</summary>
     public static class ClientMain
     {
+        public static int LOCAL_PING;
+        public static int SERVER_TPS;
+        public static int SERVER_FPS;
+        public static int MY_CONNECTION_QUALITY = 100;
+
         public static void RegisterClientReceiver(ushort msgId, KrokoshaScavMultiplayer.KrokoshaHandleNamedMessageDelegate handler, bool ignorehost)
         {
             Net.RegisterClientReceiver(msgId, handler);

@@ -2,8 +2,9 @@
 // process, and their side of the wire.
 //   Session.StartHost(body)            host a session: the server plus the local player (id 0).
 //   Session.StartClient(body, id)      join a remote host (id 0) as the local player with that id.
-//   Session.AddRemotePlayer(id, body)  a player of the other side, with its body in this world;
-//   Session.RemovePlayer(id)           and gone again.
+//   Session.AddRemotePlayer(id, body, name, steamId)  a player of the other side, with its body in
+//                                      this world (a host refuses a banned one, or one past the
+//                                      rules' player limit: null); Session.RemovePlayer(id): it leaves.
 //   Session.Deliver(from, writer)      a message the other side sends: from a remote client to this
 //                                      host's server handlers, or from the remote host to this
 //                                      client's handlers. Build it with Net.CreateWriter(msgId).
@@ -26,6 +27,8 @@ namespace KrokoshaCasualtiesMP
         {
             Stop();
             KrokoshaScavMultiplayer.is_server = true;
+            if (BanList.Instance == null) BanList.Instance = new BanList();
+            KrokoshaScavMultiplayer.SetStatus("Hosting");
             return StartLocal(localBody, HostId, name);
         }
 
@@ -33,11 +36,21 @@ namespace KrokoshaCasualtiesMP
         {
             Stop();
             KrokoshaScavMultiplayer.is_server = false;
+            KrokoshaScavMultiplayer.SetStatus("Connected");
             return StartLocal(localBody, localId, name);
         }
 
-        public static NetPlayer AddRemotePlayer(ushort id, Body body, string name = null) =>
-            Add(new NetPlayer { clientId = id, body = body, playername = name ?? "Player " + id });
+        public static NetPlayer AddRemotePlayer(ushort id, Body body, string name = null, ulong steamId = 0)
+        {
+            name = name ?? "Player " + id;
+            bool hosting = KrokoshaScavMultiplayer.is_server;
+            if (hosting && (BanList.IsBanned(steamId) || NetPlayer.ClientIdToPlayerDict.Count >= KrokoshaScavMultiplayer.rules.PLAYER_COUNT_LIMIT))
+            {
+                KrokoshaScavMultiplayer.SetStatus(name + " was refused");
+                return null;
+            }
+            return Add(new NetPlayer { clientId = id, body = body, playername = name, steam_id = steamId, server_plrstate = hosting ? new NetPlayerServerState() : null });
+        }
 
         public static void RemovePlayer(ushort id)
         {
@@ -45,6 +58,7 @@ namespace KrokoshaCasualtiesMP
             if (player == null) return;
             NetPlayer.ClientIdToPlayerDict.Remove(player.clientId);
             if (player == NetPlayer.LOCAL_PLAYER) NetPlayer.LOCAL_PLAYER = null;
+            NetPlayer.RefreshLists();
         }
 
         public static void Deliver(ushort from, NetDataWriter message)
@@ -54,6 +68,7 @@ namespace KrokoshaCasualtiesMP
 
         public static void Stop()
         {
+            if (Net.running) KrokoshaScavMultiplayer.SetStatus("Disconnected");
             foreach (knetid id in new List<knetid>(NetPlayer.ClientIdToPlayerDict.Keys)) RemovePlayer(id);
             KrokoshaScavMultiplayer.network_system_is_running = false;
             KrokoshaScavMultiplayer.is_server = false;
@@ -62,7 +77,7 @@ namespace KrokoshaCasualtiesMP
 
         private static NetPlayer StartLocal(Body body, ushort id, string name)
         {
-            NetPlayer.LOCAL_PLAYER = Add(new NetPlayer { clientId = id, body = body, playername = name, is_local = true });
+            NetPlayer.LOCAL_PLAYER = Add(new NetPlayer { clientId = id, body = body, playername = name, is_local = true, server_plrstate = KrokoshaScavMultiplayer.is_server ? new NetPlayerServerState() : null });
             KrokoshaScavMultiplayer.network_system_is_running = true;
             return NetPlayer.LOCAL_PLAYER;
         }
@@ -70,6 +85,7 @@ namespace KrokoshaCasualtiesMP
         private static NetPlayer Add(NetPlayer player)
         {
             NetPlayer.ClientIdToPlayerDict[player.clientId] = player;
+            NetPlayer.RefreshLists();
             return player;
         }
     }
