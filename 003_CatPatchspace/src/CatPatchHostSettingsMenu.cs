@@ -159,7 +159,7 @@ namespace CatPatchspace {
       string error = updater.Error;
       if (!string.IsNullOrWhiteSpace(error)) GUILayout.Label($"Error: {error}", labelStyle);
       if (updater.UpdateAvailable) {
-        string[] changelog = updater.GetChangelog();
+        System.Collections.Generic.List<string> changelog = updater.GetChangelog();
         foreach (string line in changelog) GUILayout.Label($"- {line}", labelStyle);
       }
     }

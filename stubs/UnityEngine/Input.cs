@@ -46,6 +46,8 @@ namespace UnityEngine
             pressOnce.Clear();
         }
 
+        internal static KeyCode FirstKeyDown() => down.Count > 0 ? System.Linq.Enumerable.First(down) : KeyCode.None;
+
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
 
         public static bool GetKey(KeyCode key) => held.Contains(key);

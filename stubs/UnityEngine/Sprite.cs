@@ -21,6 +21,16 @@ namespace UnityEngine
     {
         internal Color32[] pixels;
 
+        /// <summary>A small all-white texture.</summary>
+        public static Texture2D whiteTexture { get; } = WhiteTexture();
+
+        private static Texture2D WhiteTexture()
+        {
+            var t = new Texture2D(4, 4) { name = "UnityWhite" };
+            for (int i = 0; i < t.pixels.Length; i++) t.pixels[i] = new Color32(255, 255, 255, 255);
+            return t;
+        }
+
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
@@ -53,6 +63,7 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
+        public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
 
