@@ -11,7 +11,7 @@ namespace CatPatchspace
 
         private void Awake()
         {
-            _sprayClip = Resources.Load<AudioClip>("spray");
+            _sprayClip = Resources.Load<AudioClip>("Sounds/spray");
         }
 
         public void PlaySprayRequestSound()
