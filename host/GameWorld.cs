@@ -1,4 +1,5 @@
 // The game objects that the plugins expect, as the game would have them in a running world.
+using KrokoshaCasualtiesMP;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -18,6 +19,7 @@ namespace Host
         public static void Create()
         {
             var body = new GameObject("Player").AddComponent<Body>();
+            body.gameObject.AddComponent<PantSound>().painSounds = new[] { AudioClip.Create("pain1", 1, 1, 44100, false), AudioClip.Create("pain2", 1, 1, 44100, false) };
             body.talker = body.gameObject.AddComponent<Talker>();
             body.talker.body = body;
             body.talker.text = body.gameObject.AddComponent<TextMeshPro>();
@@ -39,6 +41,7 @@ namespace Host
             new GameObject("World").AddComponent<WorldGeneration>();
             new GameObject("Settings Menu").AddComponent<SettingsMenu>();
             GameConsole = new GameObject("Console").AddComponent<ConsoleScript>();
+            Session.StartHost(body);
         }
 
         /// <summary>Runs a typed line in the game console.</summary>
