@@ -27,6 +27,7 @@ namespace KrokoshaCasualtiesMP
         {
             Chat.Register();
             Voicechat.Register();
+            gameObject.AddComponent<UIBullshit>();
         }
 
         private void Update()
