@@ -5,6 +5,8 @@ using UnityEngine.SceneManagement;
 
 public class PlayerCamera : MonoBehaviour
 {
+    public enum UISoundType { Click }
+
     public static PlayerCamera main;
 
     public Body body;

@@ -53,11 +53,22 @@ public class Settings
 
 public class KeyBinds
 {
-    /// <summary>The key bound to an action in the settings, or None when it has no bind.</summary>
+    /// <summary>The binds in use this session by action name; they take precedence over the settings.</summary>
+    public static Dictionary<string, KeyCode> cachedBinds = new Dictionary<string, KeyCode>();
+
+    /// <summary>The key bound to an action, or None when it has no bind.</summary>
     public static KeyCode GetBind(string name)
     {
+        if (cachedBinds.TryGetValue(name, out KeyCode cached)) return cached;
         SettingKeybind bind = Settings.Get<SettingKeybind>(name);
         return bind == null ? KeyCode.None : bind.value;
+    }
+
+    /// <summary>The name shown for an action's key; empty when it has none.</summary>
+    public static string GetBindName(string name)
+    {
+        KeyCode key = GetBind(name);
+        return key == KeyCode.None ? "" : key.ToString();
     }
 }
 
