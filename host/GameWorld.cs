@@ -1,4 +1,6 @@
 // The game objects that the plugins expect, as the game would have them in a running world.
+using System;
+using System.IO;
 using KrokoshaCasualtiesMP;
 using TMPro;
 using UnityEngine;
@@ -23,8 +25,11 @@ namespace Host
             body.talker = body.gameObject.AddComponent<Talker>();
             body.talker.body = body;
             body.talker.text = body.gameObject.AddComponent<TextMeshPro>();
+            body.gameObject.AddComponent<Animator>();
+            body.rb = body.gameObject.AddComponent<Rigidbody2D>();
             Camera = new GameObject("Main Camera").AddComponent<PlayerCamera>();
             Camera.body = body;
+            Camera.gameObject.AddComponent<UnityEngine.Camera>().tag = "MainCamera";
             Backpack = new GameObject("Backpack").AddComponent<Container>();
             Camera.currentContainer = Backpack;
 
@@ -41,7 +46,38 @@ namespace Host
             new GameObject("World").AddComponent<WorldGeneration>();
             new GameObject("Settings Menu").AddComponent<SettingsMenu>();
             GameConsole = new GameObject("Console").AddComponent<ConsoleScript>();
+            CreatePrefabs();
+            // CatPatch reads its update manifest from the game folder, never from its default address.
+            Directory.CreateDirectory("BepInEx/config");
+            if (!File.Exists("BepInEx/config/meow.catpatch.cfg"))
+                File.WriteAllText("BepInEx/config/meow.catpatch.cfg", "[Client Settings]\nUpdateManifestUrl = " + new Uri(Path.GetFullPath("update-manifest.json")).AbsoluteUri + "\n");
             Session.StartHost(body);
+        }
+
+        /// <summary>The blank prefabs the game loads by name (kept under an inactive holder): its items, each
+        /// with an Item of that id, and its traps and creatures.</summary>
+        private static void CreatePrefabs()
+        {
+            var holder = new GameObject("Prefabs");
+            holder.SetActive(false);
+            foreach (string id in new[] { "medkit", "belt", "pistol", "smallmagazine", "headlamp", "combatpen", "medicalsuture", "tourniquet", "chestdrain" })
+            {
+                var prefab = new GameObject(id);
+                prefab.transform.SetParent(holder.transform);
+                Item item = prefab.AddComponent<Item>();
+                item.id = id;
+                item.Stats = new ItemInfo { wearable = id == "belt" || id == "headlamp" };
+                if (id == "medkit" || id == "belt") item.container = prefab.AddComponent<Container>();
+                if (id == "pistol") prefab.AddComponent<GunScript>();
+                if (id == "smallmagazine") prefab.AddComponent<AmmoScript>();
+                Resources.Add(id, prefab);
+            }
+            foreach (string id in new[] { "spikestabber", "barbedwirefence", "beartrap", "CaveTicks", "caveticks", "jumppad", "landmine", "soundcannon", "coil", "wallbiter", "shadecrawler", "thornbackyoung", "overgrowntick", "grabberplant", "skullcrusher", "geyser", "turret", "thornbackelder" })
+            {
+                var prefab = new GameObject(id);
+                prefab.transform.SetParent(holder.transform);
+                Resources.Add(id, prefab);
+            }
         }
 
         /// <summary>Runs a typed line in the game console.</summary>
