@@ -27,10 +27,10 @@ namespace KrokoshaCasualtiesMP
             public ulong steamid;
 
             /// <summary>"NULL" stands for no IP.</summary>
-            public bool HasIP => !string.IsNullOrEmpty(ip) && ip != "NULL";
+            public bool HasIP() => !string.IsNullOrEmpty(ip) && ip != "NULL";
 
             public override string ToString() =>
-                (steamid != 0 ? "SteamID:" + steamid + "  " : "") + (HasIP ? "IP:" + ip + "  " : "") + "Name:" + name;
+                (steamid != 0 ? "SteamID:" + steamid + "  " : "") + (HasIP() ? "IP:" + ip + "  " : "") + "Name:" + name;
         }
     }
 }
