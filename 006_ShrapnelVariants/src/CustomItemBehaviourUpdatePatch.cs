@@ -9,7 +9,7 @@ namespace ShrapnelVariants
 		private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
 		{
 			// The first literal-5 store becomes the light-bulb roll; the second, a dynamite
-			// explosion, becomes the explosion roll with this object passed as the parameters.
+			// explosion, becomes the explosion roll with this object's explosion parameters.
 			return ShrapnelTranspilers.ReplaceSequentialAssignments(instructions, "AddLightbulb", "AddExplosion");
 		}
 	}

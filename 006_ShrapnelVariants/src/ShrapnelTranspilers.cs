@@ -60,12 +60,12 @@ namespace ShrapnelVariants
 				}
 				else if (LoadsInt(codes[i - 1], 5))
 				{
-					// Pushes this object in place of 5, so the stack becomes limb, this, which is
-					// meant to match the helper's parameters.
-					codes[i - 1].opcode = OpCodes.Ldarg_0;
-					codes[i - 1].operand = null;
-					codes[i].opcode = OpCodes.Call;
-					codes[i].operand = secondHelper;
+					// Keeps the 5 as the ignored middle argument and pushes this object's explosion
+					// parameters after it, so the stack becomes limb, 5, parameters, matching the
+					// helper's parameters.
+					codes.InsertRange(i, new[] { new CodeInstruction(OpCodes.Ldarg_0), new CodeInstruction(OpCodes.Ldfld, AccessTools.Field(typeof(CustomItemBehaviour), "explosionParams")) });
+					codes[i + 2].opcode = OpCodes.Call;
+					codes[i + 2].operand = secondHelper;
 					break;
 				}
 			}

@@ -5,4 +5,6 @@ public class Limb : MonoBehaviour
 {
     public Body body;
     public int shrapnel;
+
+    public bool hasShrapnel => shrapnel > 0;
 }
