@@ -220,6 +220,8 @@ namespace CatPatchspace
         private static void OnClientAlertReceived(knetid senderClientId, ref NetDataReader reader)
         {
             reader.Get(out string message, true);
+            if (_instance != null)
+                _instance._pendingClientRequest = null;
             HugController.ShowLocalMessage(message);
         }
 

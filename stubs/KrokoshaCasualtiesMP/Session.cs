@@ -2,6 +2,7 @@
 // process, and their side of the wire.
 //   Session.StartHost(body)            host a session: the server plus the local player (id 0).
 //   Session.StartClient(body, id)      join a remote host (id 0) as the local player with that id.
+//   Session.StartOffline(body)         play alone: nothing runs, the local player (id 0) keeps its body.
 //   Session.AddRemotePlayer(id, body, name, steamId)  a player of the other side, with its body in
 //                                      this world (a host refuses a banned one, or one past the
 //                                      rules' player limit: null); Session.RemovePlayer(id): it leaves.
@@ -38,6 +39,14 @@ namespace KrokoshaCasualtiesMP
             KrokoshaScavMultiplayer.is_server = false;
             KrokoshaScavMultiplayer.SetStatus("Connected");
             return StartLocal(localBody, localId, name);
+        }
+
+        public static NetPlayer StartOffline(Body localBody, string name = "Player")
+        {
+            Stop();
+            NetPlayer local = StartLocal(localBody, HostId, name);
+            KrokoshaScavMultiplayer.network_system_is_running = false;
+            return local;
         }
 
         public static NetPlayer AddRemotePlayer(ushort id, Body body, string name = null, ulong steamId = 0)
