@@ -1,7 +1,9 @@
 // The game objects that the plugins expect, as the game would have them in a running world.
 using System;
 using System.IO;
+using System.Security.Cryptography;
 using KrokoshaCasualtiesMP;
+using Newtonsoft.Json;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -65,6 +67,10 @@ namespace Host
             Directory.CreateDirectory("BepInEx/config");
             if (!File.Exists("BepInEx/config/meow.catpatch.cfg"))
                 File.WriteAllText("BepInEx/config/meow.catpatch.cfg", "[Client Settings]\nUpdateManifestUrl = " + new Uri(Path.GetFullPath("update-manifest.json")).AbsoluteUri + "\n");
+            // The manifest there offers the installed CatPatch.dll, so the check at start finds it up to date.
+            string catPatch = Path.GetFullPath("BepInEx/plugins/CatPatch.dll");
+            if (!File.Exists("update-manifest.json"))
+                File.WriteAllText("update-manifest.json", JsonConvert.SerializeObject(new { latest_version = "1.0.1", download_url = new Uri(catPatch).AbsoluteUri, sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(catPatch))) }));
             Session.StartHost(body);
         }
 

@@ -273,7 +273,10 @@ namespace CatPatchspace
                 string actualHash = ComputeSha256(tempPath);
                 string expectedHash = NormalizeHash(manifest.Sha256);
                 if (!string.Equals(actualHash, expectedHash, StringComparison.OrdinalIgnoreCase))
+                {
+                    File.Delete(tempPath);
                     throw new InvalidDataException("Downloaded update failed SHA-256 verification.");
+                }
 
                 if (File.Exists(finalPath))
                     File.Delete(finalPath);
