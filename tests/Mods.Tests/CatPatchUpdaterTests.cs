@@ -24,8 +24,8 @@ namespace Mods.Tests
         private const string Popup = "CatPatch Update Available";
         private const string Available = "CatPatch 1.2.0 is available :)";
         private const string Unavailable = "CatPatch update check unavailable. :( all my hard work";
-        private static readonly string Updates = Path.GetFullPath("BepInEx/config/CatPatch/Updates");
         private const string UpToDate = "CatPatch is up to date.";
+        private static readonly string Updates = Path.GetFullPath("BepInEx/config/CatPatch/Updates");
         private readonly string shipped = File.ReadAllText("update-manifest.json");
         private static Process exitedGame;
 
@@ -83,8 +83,9 @@ namespace Mods.Tests
         [Fact]
         public void UpdateCheckRunsTwoSecondsAfterStartAndOnCheckNow()
         {
-            Check(null, Unavailable);
+            Check(null, Unavailable); // unreachable; the game's own check is then done for good
             File.WriteAllText("update-manifest.json", Manifest("v1.2.0", "file:///CatPatch.dll", "00"));
+            // An updater as the plugin adds it at start.
             var start = new GameObject("Updater").AddComponent(Game.Plugin("meow.catpatch").GetType("CatPatchspace.CatPatchUpdater"));
             Engine.Run(1.9f);
             Assert.False(GUI.IsShown(Popup));
