@@ -133,6 +133,9 @@ namespace Mods.Tests
             GUI.Click("Download");
             Engine.Frame();
             Until("Downloaded to:");
+            // The game finds powershell.exe (stubs/) and pwsh (.tools/, which .ci/run installs) on its PATH.
+            string repo = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
+            Environment.SetEnvironmentVariable("PATH", $"{repo}/stubs:{repo}/.tools:{Environment.GetEnvironmentVariable("PATH")}");
             // The helper waits for the game's process: here it is handed one that has already exited.
             exitedGame = Process.Start("true");
             exitedGame.WaitForExit();
