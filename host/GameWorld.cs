@@ -61,10 +61,11 @@ namespace Host
             new GameObject("Settings Menu").AddComponent<SettingsMenu>();
             GameConsole = new GameObject("Console").AddComponent<ConsoleScript>();
             CreatePrefabs();
-            // CatPatch reads its update manifest from the game folder, never from its default address.
+            // CatPatch reads its update manifest from the game folder, never from its default address,
+            // and uses the spray backend stand-in on this machine (started with the README's command).
             Directory.CreateDirectory("BepInEx/config");
             if (!File.Exists("BepInEx/config/meow.catpatch.cfg"))
-                File.WriteAllText("BepInEx/config/meow.catpatch.cfg", "[Client Settings]\nUpdateManifestUrl = " + new Uri(Path.GetFullPath("update-manifest.json")).AbsoluteUri + "\n");
+                File.WriteAllText("BepInEx/config/meow.catpatch.cfg", "[Client Settings]\nUpdateManifestUrl = " + new Uri(Path.GetFullPath("update-manifest.json")).AbsoluteUri + "\nSprayBackendUrl = http://127.0.0.1:5080\n");
             Session.StartHost(body);
         }
 

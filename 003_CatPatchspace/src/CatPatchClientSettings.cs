@@ -10,6 +10,7 @@ namespace CatPatchspace
         private static ConfigFile _config;
         private static ConfigEntry<bool> _showSprays;
         private static ConfigEntry<string> _updateManifestUrl;
+        private static ConfigEntry<string> _sprayBackendUrl;
         /// <summary>
         /// Cached copy so ShowSprays keeps a value set before Bind; after Bind the entry's value is
         /// the source of truth.
@@ -45,6 +46,8 @@ namespace CatPatchspace
             }
         }
 
+        public static string SprayBackendUrl => _sprayBackendUrl != null ? _sprayBackendUrl.Value : ZaldetiaBackendClient.DefaultBackendBaseUrl;
+
         public static void Bind(ConfigFile config)
         {
             _config = config;
@@ -59,6 +62,7 @@ namespace CatPatchspace
                 "UpdateManifestUrl",
                 CatPatchUpdater.DefaultUrl,
                 "Raw URL for the CatPatch update manifest.");
+            _sprayBackendUrl = config.Bind("Client Settings", "SprayBackendUrl", ZaldetiaBackendClient.DefaultBackendBaseUrl, "Base URL of the spray service.");
         }
     }
 }

@@ -13,7 +13,7 @@ namespace CatPatchspace
     /// </summary>
     internal static class ZaldetiaBackendClient
     {
-        private const string BackendBaseUrl = "https://api.spray-service.example";
+        internal const string DefaultBackendBaseUrl = "https://api.spray-service.example";
         /// <summary>
         /// One shared HttpClient for all requests, so the timeout applies to each call made through
         /// it.
@@ -142,7 +142,7 @@ namespace CatPatchspace
         {
             // Trimming the trailing slash and forcing a leading one on path gives exactly one
             // slash at the join, e.g. "/sprays/x".
-            string baseUrl = BackendBaseUrl.TrimEnd('/');
+            string baseUrl = CatPatchClientSettings.SprayBackendUrl.TrimEnd('/');
             if (string.IsNullOrWhiteSpace(path))
                 return baseUrl;
             if (!path.StartsWith("/", StringComparison.Ordinal))

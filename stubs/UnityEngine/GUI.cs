@@ -3,6 +3,7 @@
 // controls answer injected input (not Unity APIs): GUI.Click presses a button (or toggle) by its
 // text, and GUI.Type fills the text field drawn after a given text. GUILayout places controls one
 // after another in simple rows and columns.
+// The textures drawn in the frame are kept too (GUI.ShownTextures, not Unity).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -34,6 +35,7 @@ namespace UnityEngine
         }
 
         private static List<Drawn> drawing = new List<Drawn>();
+        private static List<Texture> drawingTextures = new List<Texture>();
         private static string clickText;
         private static int clickOccurrence;
         private static int clickSeen;
@@ -48,6 +50,9 @@ namespace UnityEngine
 
         /// <summary>Not Unity: what the last finished frame drew (windows, boxes, labels, buttons, fields).</summary>
         public static IReadOnlyList<Drawn> Shown { get; private set; } = new List<Drawn>();
+
+        /// <summary>Not Unity: the textures the last finished frame drew, in order.</summary>
+        public static IReadOnlyList<Texture> ShownTextures { get; private set; } = new List<Texture>();
 
         /// <summary>Not Unity: in the next frame, the button or toggle with this text (the nth one, from 0) is clicked;
         /// a click aimed at a plain label goes to the textless button drawn over it.</summary>
@@ -74,6 +79,7 @@ namespace UnityEngine
         internal static void BeginFrame()
         {
             drawing = new List<Drawn>();
+            drawingTextures = new List<Texture>();
             offsets.Clear();
             offsets.Push(Vector2.zero);
             GUILayout.Reset();
@@ -92,6 +98,7 @@ namespace UnityEngine
         internal static void EndFrame()
         {
             Shown = drawing;
+            ShownTextures = drawingTextures;
             clickText = null;
             typeAfter = null;
             Event.current = null;
@@ -159,10 +166,10 @@ namespace UnityEngine
 
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) => value;
 
-        public static void DrawTexture(Rect position, Texture image) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { }
+        public static void DrawTexture(Rect position, Texture image) => drawingTextures.Add(image);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => drawingTextures.Add(image);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => drawingTextures.Add(image);
+        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) => drawingTextures.Add(image);
 
         public delegate void WindowFunction(int id);
 
