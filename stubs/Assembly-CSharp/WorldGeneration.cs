@@ -55,12 +55,13 @@ public class WorldGeneration : MonoBehaviour
         world = this;
     }
 
-    /// <summary>Blows up at the given place: a limb in reach that has no shrapnel yet may get some.</summary>
+    /// <summary>Blows up at the given place: a limb in reach is burnt (skin) and, if it has no shrapnel yet, may get some.</summary>
     public static void CreateExplosion(ExplosionParams param)
     {
         foreach (Limb limb in FindObjectsOfType<Limb>())
         {
             if (Vector2.Distance(limb.transform.position, param.position) > param.radius) continue;
+            limb.skinHealth = Mathf.Max(0f, limb.skinHealth - 50f);
             if (!limb.hasShrapnel && Random.value < param.shrapnelChance)
             {
                 limb.shrapnel = 5;

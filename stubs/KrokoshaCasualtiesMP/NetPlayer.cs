@@ -81,9 +81,13 @@ namespace KrokoshaCasualtiesMP
             if (body != null) body.transform.position = position;
         }
 
+        /// <summary>Heals the body back to life: its vitals as new, awake.</summary>
         public void Server_ReviveCharacter(bool a, bool b)
         {
             if (body == null) return;
+            body.heartRate = 70f;
+            body.temperature = 37f;
+            body.bloodOxygen = body.brainHealth = body.consciousness = 100f;
             body.alive = true;
             body.conscious = true;
             Server_RemindPlayersCurrentState(false, false);
