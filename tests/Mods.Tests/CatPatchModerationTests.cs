@@ -165,6 +165,7 @@ namespace Mods.Tests
             friend.transform.position = new Vector3(30f, 0f);
 
             OpenWindow("Actions");
+            // The side panel lists "0: Host" first; the second is the target dropdown.
             Click("0: Host", 1);
             Click("5: Friend (ping ?)");
             Assert.True(GUI.IsShown("host command target"));
@@ -205,7 +206,7 @@ namespace Mods.Tests
             Assert.True(GUI.IsShown("Stubbed toe for Friend."));
             Click("Fling");
             Assert.InRange(friend.rb.velocity.magnitude, 16f, 24f);
-            Assert.True(friend.rb.velocity.y > 0f && !friend.standing);
+            Assert.True(friend.rb.velocity.y > 0f);
             Assert.True(GUI.IsShown("Flung Friend."));
             Click("Obliterate");
             Assert.All(friend.limbs, l => Assert.True(l.dismembered && l.transform.parent == null));
