@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using Host;
@@ -22,7 +23,13 @@ namespace Mods.Tests
             AnimaleseTests.WriteVoices();
             GameWorld.Create();
             Chainloader.Start();
-            Engine.Frame();
+            // CatPatch checks for updates 2 s after start, off the main thread; its log waits for no test.
+            using (var log = new LogCapture())
+                for (int i = 0; i < 1000 && !log.Text.Contains("CatPatch update"); i++)
+                {
+                    Engine.Frame();
+                    Thread.Sleep(5);
+                }
         }
     }
 
