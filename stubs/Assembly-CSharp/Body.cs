@@ -15,7 +15,7 @@ public class Body : MonoBehaviour
         if (eatTime > 0f) eatTime = Mathf.Max(0f, eatTime - Time.deltaTime);
     }
 
-    public enum SleepQuality { BAD, OKAY, GOOD }
+    public enum SleepQuality { BAD, GOOD }
 
     public bool sleeping;
     public bool standing = true;

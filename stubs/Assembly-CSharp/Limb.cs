@@ -25,7 +25,6 @@ public class Limb : MonoBehaviour
         pain += 50f;
     }
 
-    public Body body;
     public int shrapnel;
 
     public bool hasShrapnel => shrapnel > 0;

@@ -6,7 +6,7 @@ using UnityEngine;
 
 public class Setting
 {
-    public enum SettingCategory { General, Graphics, Audio, UserInterface, Controls }
+    public enum SettingCategory { Audio, UserInterface, Controls }
 
     public string name;
     public SettingCategory category;

@@ -45,8 +45,7 @@ namespace BepInEx
         [Flags]
         public enum DependencyFlags
         {
-            HardDependency = 1,
-            SoftDependency = 2
+            HardDependency = 1
         }
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
@@ -76,7 +75,5 @@ namespace BepInEx
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
 
         public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
-
-        public static string PatcherPluginPath => Path.Combine(BepInExRootPath, "patchers");
     }
 }

@@ -114,22 +114,6 @@ namespace BepInEx.Configuration
         public abstract object Clamp(object value);
     }
 
-    public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
-    {
-        public AcceptableValueRange(T minValue, T maxValue)
-        {
-            MinValue = minValue;
-            MaxValue = maxValue;
-        }
-
-        public T MinValue { get; }
-
-        public T MaxValue { get; }
-
-        public override object Clamp(object value) =>
-            MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-    }
-
     public abstract class ConfigEntryBase
     {
         protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type type, object defaultValue, ConfigDescription description)

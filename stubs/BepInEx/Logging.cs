@@ -3,7 +3,7 @@ using System;
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32 }
+    public enum LogLevel { Error = 2, Warning = 4, Message = 8, Info = 16 }
 
     public class ManualLogSource
     {
@@ -13,8 +13,6 @@ namespace BepInEx.Logging
 
         public void Log(LogLevel level, object data) => Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
-
         public void LogError(object data) => Log(LogLevel.Error, data);
 
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
@@ -22,7 +20,5 @@ namespace BepInEx.Logging
         public void LogMessage(object data) => Log(LogLevel.Message, data);
 
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

@@ -11,8 +11,6 @@ namespace UnityEngine
 
         public static string persistentDataPath => Path.Combine(Directory.GetCurrentDirectory(), "PersistentData");
 
-        public static bool isPlaying => true;
-
         public static event Action quitting;
 
         public static void Quit()

@@ -9,7 +9,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => frequency == 0 ? 0f : (float)samples / frequency;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
@@ -29,14 +28,6 @@ namespace UnityEngine
 
     public class AudioSource : Behaviour
     {
-        public AudioClip clip { get; set; }
-        public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
-
-        public void Play() => Debug.Log($"AudioSource.Play {clip?.name} pitch {pitch:0.##}");
-
-        public void PlayOneShot(AudioClip c, float volumeScale = 1f) => Debug.Log($"AudioSource.PlayOneShot {c?.name}");
-
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume = 1f) =>
             Debug.Log($"AudioSource.PlayClipAtPoint {clip?.name} at {position}");
     }

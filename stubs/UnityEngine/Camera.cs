@@ -17,12 +17,5 @@ namespace UnityEngine
             Vector3 c = transform.position;
             return new Vector3(c.x + (position.x - Screen.width * 0.5f) * unitsPerPixel, c.y + (position.y - Screen.height * 0.5f) * unitsPerPixel, position.z);
         }
-
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            float pixelsPerUnit = Screen.height / (orthographicSize * 2f);
-            Vector3 c = transform.position;
-            return new Vector3((position.x - c.x) * pixelsPerUnit + Screen.width * 0.5f, (position.y - c.y) * pixelsPerUnit + Screen.height * 0.5f, 0f);
-        }
     }
 }

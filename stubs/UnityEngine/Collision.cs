@@ -11,8 +11,6 @@ namespace UnityEngine
         /// <summary>The other object of the contact.</summary>
         public GameObject gameObject { get; }
 
-        public Transform transform => gameObject.transform;
-
         /// <summary>Not Unity: the two objects touch, and each one's behaviours hear of the other.</summary>
         public static void Touch(GameObject a, GameObject b)
         {

@@ -14,8 +14,6 @@ namespace UnityEngine
 
         public static void LogException(Exception exception) => Write("Error", exception);
 
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-
         private static void Write(string level, object message) => Console.WriteLine($"[{level,-7}:   Unity Log] {message}");
     }
 }

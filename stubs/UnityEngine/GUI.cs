@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine's immediate-mode GUI (GUI, GUILayout, GUIUtility, GUILayoutUtility,
 // Screen): it draws nothing. Each control's text and screen rect are kept for the frame, and
-// controls answer injected input (not Unity APIs): GUI.Click presses a button (or toggle) by its
+// controls answer injected input (not Unity APIs): GUI.Click presses a button by its
 // text, and GUI.Type fills the text field drawn after a given text. GUILayout places controls one
 // after another in simple rows and columns.
 // The textures drawn in the frame are kept too (GUI.ShownTextures, not Unity).
@@ -17,7 +17,7 @@ namespace UnityEngine
         public static int height { get; set; } = 1080;
     }
 
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum ScaleMode { StretchToFill, ScaleToFit = 2 }
 
     public static partial class GUI
     {
@@ -54,7 +54,7 @@ namespace UnityEngine
         /// <summary>Not Unity: the textures the last finished frame drew, in order.</summary>
         public static IReadOnlyList<Texture> ShownTextures { get; private set; } = new List<Texture>();
 
-        /// <summary>Not Unity: in the next frame, the button or toggle with this text (the nth one, from 0) is clicked;
+        /// <summary>Not Unity: in the next frame, the button with this text (the nth one, from 0) is clicked;
         /// a click aimed at a plain label goes to the textless button drawn over it.</summary>
         public static void Click(string text, int occurrence = 0)
         {
@@ -142,32 +142,22 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text) => Record(position, text, false);
         public static void Label(Rect position, string text, GUIStyle style) => Record(position, text, false);
-        public static void Label(Rect position, GUIContent content) => Record(position, content?.text, false);
-        public static void Label(Rect position, GUIContent content, GUIStyle style) => Record(position, content?.text, false);
         public static void Label(Rect position, Texture image) => Record(position, "", false);
 
         public static void Box(Rect position, string text) => Record(position, text, false);
         public static void Box(Rect position, string text, GUIStyle style) => Record(position, text, false);
         public static void Box(Rect position, GUIContent content) => Record(position, content?.text, false);
-        public static void Box(Rect position, GUIContent content, GUIStyle style) => Record(position, content?.text, false);
 
         public static bool Button(Rect position, string text) => Record(position, text, true);
         public static bool Button(Rect position, string text, GUIStyle style) => Record(position, text, true);
-        public static bool Button(Rect position, GUIContent content) => Record(position, content?.text, true);
         public static bool Button(Rect position, GUIContent content, GUIStyle style) => Record(position, content?.text, true);
 
-        public static bool Toggle(Rect position, bool value, string text) => Record(position, text, true) ? !value : value;
-        public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => Record(position, text, true) ? !value : value;
-
         public static string TextField(Rect position, string text) => Typed(position, text);
-        public static string TextField(Rect position, string text, GUIStyle style) => Typed(position, text);
-        public static string TextArea(Rect position, string text) => Typed(position, text);
         public static string TextArea(Rect position, string text, GUIStyle style) => Typed(position, text);
 
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) => value;
 
         public static void DrawTexture(Rect position, Texture image) => drawingTextures.Add(image);
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => drawingTextures.Add(image);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => drawingTextures.Add(image);
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) => drawingTextures.Add(image);
 
@@ -200,8 +190,6 @@ namespace UnityEngine
         {
             if (offsets.Count > 1) offsets.Pop();
         }
-
-        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) => BeginScrollView(position, scrollPosition, viewRect, false, false);
 
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical)
         {
@@ -347,14 +335,9 @@ namespace UnityEngine
         public static void Label(string text, params GUILayoutOption[] options) => GUI.Label(PlaceText(text, null, options), text);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Label(PlaceText(text, style, options), text, style);
         public static void Label(Texture image, params GUILayoutOption[] options) => GUI.Label(Place(image == null ? 0f : image.width, image == null ? 0f : image.height, options), image);
-        public static void Box(string text, params GUILayoutOption[] options) => GUI.Box(PlaceText(text, GUI.skin.box, options), text);
 
         public static bool Button(string text, params GUILayoutOption[] options) => GUI.Button(PlaceText(text, GUI.skin.button, options), text);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Button(PlaceText(text, style, options), text, style);
-
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.Toggle(PlaceText(text, GUI.skin.toggle, options), value, text);
-
-        public static string TextField(string text, params GUILayoutOption[] options) => GUI.TextField(PlaceText(text, GUI.skin.textField, options), text);
 
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) =>
             GUI.HorizontalSlider(Place(100f, 12f, options), value, leftValue, rightValue);

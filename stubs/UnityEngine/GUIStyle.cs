@@ -4,11 +4,11 @@ using System;
 
 namespace UnityEngine
 {
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft = 3, MiddleCenter }
 
-    public enum TextClipping { Overflow, Clip }
+    public enum TextClipping { Clip = 1 }
 
     public sealed class RectOffset
     {
@@ -43,18 +43,8 @@ namespace UnityEngine
         public static GUIContent none => new GUIContent("");
 
         public string text { get; set; }
-        public Texture image { get; set; }
-        public string tooltip { get; set; } = "";
-
-        public GUIContent() : this("") { }
 
         public GUIContent(string text) => this.text = text ?? "";
-
-        public GUIContent(Texture image)
-        {
-            text = "";
-            this.image = image;
-        }
     }
 
     public sealed class GUIStyleState
@@ -116,8 +106,6 @@ namespace UnityEngine
             float h = fixedHeight > 0f ? fixedHeight : lines.Length * size * 1.5f + padding.vertical;
             return new Vector2(w, h);
         }
-
-        public float CalcHeight(GUIContent content, float width) => CalcSize(content).y;
     }
 
     public sealed class GUISkin : Object
@@ -126,11 +114,7 @@ namespace UnityEngine
         public GUIStyle box { get; set; } = new GUIStyle { alignment = TextAnchor.UpperCenter, padding = new RectOffset(4, 4, 4, 4) };
         public GUIStyle button { get; set; } = new GUIStyle { alignment = TextAnchor.MiddleCenter, padding = new RectOffset(6, 6, 3, 3) };
         public GUIStyle label { get; set; } = new GUIStyle { wordWrap = true, normal = new GUIStyleState { textColor = Color.white } };
-        public GUIStyle textField { get; set; } = new GUIStyle { padding = new RectOffset(3, 3, 3, 3) };
         public GUIStyle textArea { get; set; } = new GUIStyle { wordWrap = true, padding = new RectOffset(3, 3, 3, 3) };
-        public GUIStyle toggle { get; set; } = new GUIStyle();
-        public GUIStyle window { get; set; } = new GUIStyle { alignment = TextAnchor.UpperCenter };
         public GUIStyle verticalScrollbar { get; set; } = new GUIStyle { fixedWidth = 15f };
-        public GUIStyle horizontalSlider { get; set; } = new GUIStyle();
     }
 }

@@ -19,8 +19,6 @@ namespace UnityEngine
 
         public static bool anyKeyDown => down.Count > 0;
 
-        public static bool anyKey => held.Count > 0;
-
         /// <summary>Not Unity: the key goes down in the next frame and up in the one after.</summary>
         public static void Press(KeyCode key) => pressOnce.Add(key);
 
@@ -64,18 +62,10 @@ namespace UnityEngine
     public enum KeyCode
     {
         None = 0,
-        Backspace = 8,
-        Tab = 9,
-        Return = 13,
         Escape = 27,
-        Space = 32,
-        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        BackQuote = 96,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Delete = 127,
-        UpArrow = 273, DownArrow, RightArrow, LeftArrow,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
-        RightShift = 303, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
+        E = 101, F, G, H, I, J, K,
+        Q = 113,
+        V = 118,
         Mouse0 = 323, Mouse1, Mouse2
     }
 }

@@ -20,24 +20,7 @@ namespace UnityEngine
             return co;
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null) coroutines.Remove(routine);
-        }
-
-        public void StopCoroutine(IEnumerator routine) => coroutines.RemoveAll(c => c.routine == routine);
-
         public void StopAllCoroutines() => coroutines.Clear();
-
-        public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time));
-
-        private IEnumerator InvokeLater(string methodName, float time)
-        {
-            yield return new WaitForSeconds(time);
-            Engine.Call(this, methodName);
-        }
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class YieldInstruction { }
@@ -49,49 +32,9 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) => this.seconds = seconds;
     }
 
-    public sealed class WaitForSecondsRealtime : YieldInstruction
-    {
-        internal readonly float seconds;
-
-        public WaitForSecondsRealtime(float seconds) => this.seconds = seconds;
-    }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-
-        public object Current => null;
-
-        public bool MoveNext() => keepWaiting;
-
-        public void Reset() { }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-
-        public WaitUntil(Func<bool> predicate) => this.predicate = predicate;
-
-        public override bool keepWaiting => !predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-
-        public WaitWhile(Func<bool> predicate) => this.predicate = predicate;
-
-        public override bool keepWaiting => predicate();
-    }
-
     public class AsyncOperation : YieldInstruction
     {
         public virtual bool isDone { get; internal set; }
-
-        public virtual float progress => isDone ? 1f : 0f;
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -136,10 +79,6 @@ namespace UnityEngine
                 case WaitForSeconds w:
                     float until = Time.time + w.seconds;
                     waiting = () => Time.time < until;
-                    break;
-                case WaitForSecondsRealtime w:
-                    float real = Time.realtimeSinceStartup + w.seconds;
-                    waiting = () => Time.realtimeSinceStartup < real;
                     break;
                 case Coroutine c:
                     waiting = () => !c.done;

@@ -45,10 +45,6 @@ namespace UnityEngine
             else obj.destroyed = true;
         }
 
-        public static void DontDestroyOnLoad(Object target) { }
-
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null);
-
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
@@ -122,8 +118,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         private bool _active = true;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -140,8 +134,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; private set; }
-
-        public GameObject gameObject => this;
 
         public bool activeSelf => _active;
 
@@ -187,12 +179,6 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed);
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null && !component.Equals(null);
-        }
-
         public T[] GetComponents<T>() => components.Where(c => c is T && !c.destroyed).Cast<T>().ToArray();
 
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -222,8 +208,6 @@ namespace UnityEngine
         }
 
         public static GameObject Find(string name) => all.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
-
-        public static GameObject CreatePrimitive(PrimitiveType type) => new GameObject(type.ToString());
 
         internal GameObject CloneTree(Dictionary<Object, Object> map)
         {
@@ -265,8 +249,6 @@ namespace UnityEngine
         }
     }
 
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-
     public class Component : Object
     {
         internal bool started;
@@ -281,12 +263,6 @@ namespace UnityEngine
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
-
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
-
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
 
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
 

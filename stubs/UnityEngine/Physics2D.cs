@@ -8,9 +8,6 @@ namespace UnityEngine
     {
         public Vector2 velocity { get; set; }
         public float angularVelocity { get; set; }
-        public float mass { get; set; } = 1f;
-
-        public Vector2 position { get => transform.position; set => transform.position = value; }
     }
 
     public class Collider2D : Behaviour
@@ -31,7 +28,6 @@ namespace UnityEngine
         public Vector2 point { get; internal set; }
         public float distance { get; internal set; }
         public Collider2D collider { get; internal set; }
-        public Transform transform => collider == null ? null : collider.transform;
 
         public static implicit operator bool(RaycastHit2D hit) => hit.collider != null;
     }
@@ -39,8 +35,6 @@ namespace UnityEngine
     public struct LayerMask
     {
         private static readonly List<string> names = new List<string> { "Default" };
-
-        public int value { get; set; }
 
         /// <summary>The layer's index; a name not seen before is given the next free one.</summary>
         public static int NameToLayer(string layerName)
@@ -51,18 +45,12 @@ namespace UnityEngine
             return names.Count - 1;
         }
 
-        public static string LayerToName(int layer) => layer >= 0 && layer < names.Count ? names[layer] : "";
-
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;
             foreach (string n in layerNames) mask |= 1 << NameToLayer(n);
             return mask;
         }
-
-        public static implicit operator int(LayerMask mask) => mask.value;
-
-        public static implicit operator LayerMask(int value) => new LayerMask { value = value };
     }
 
     public static class Physics2D

@@ -16,16 +16,10 @@ namespace UnityEngine
         public Vector3 extents => size * 0.5f;
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
-
-        public bool Contains(Vector3 point) =>
-            point.x >= min.x && point.x <= max.x && point.y >= min.y && point.y <= max.y && point.z >= min.z && point.z <= max.z;
     }
 
     public class Renderer : Component
     {
-        public bool enabled { get; set; } = true;
-        public int sortingOrder { get; set; }
-
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
     }
 

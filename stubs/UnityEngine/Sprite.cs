@@ -1,11 +1,11 @@
 // Stand-in for the Unity engine's textures and sprites: a texture holds its pixels.
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGBA32 = 4 }
 
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Point, Bilinear }
 
-    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureWrapMode { Clamp = 1 }
 
     public enum SpriteMeshType { FullRect, Tight }
 
@@ -46,17 +46,11 @@ namespace UnityEngine
             return true;
         }
 
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
-
         public void SetPixels32(Color32[] colors) => pixels = (Color32[])colors.Clone();
 
         public Color GetPixel(int x, int y) => pixels[y * width + x];
 
-        public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
-
         public void Apply() { }
-
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
     }
 
     public sealed class Sprite : Object

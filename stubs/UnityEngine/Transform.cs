@@ -16,25 +16,13 @@ namespace UnityEngine
 
         public Quaternion rotation { get; set; } = Quaternion.identity;
 
-        public Quaternion localRotation { get => rotation; set => rotation = value; }
-
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-
-        public Vector3 localEulerAngles { get => eulerAngles; set => eulerAngles = value; }
-
         public Vector3 position
         {
             get => _parent == null ? localPosition : _parent.position + localPosition;
             set => localPosition = _parent == null ? value : value - _parent.position;
         }
 
-        public Vector3 right => rotation * Vector3.right;
-
-        public Vector3 up => rotation * Vector3.up;
-
         public Transform parent { get => _parent; set => SetParent(value); }
-
-        public Transform root => _parent == null ? this : _parent.root;
 
         public int childCount => children.Count;
 
@@ -60,14 +48,6 @@ namespace UnityEngine
             _parent.children.Insert(Mathf.Clamp(index, 0, _parent.children.Count), this);
         }
 
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-
-        public Transform Find(string n) => children.Find(c => c.name == n);
-
-        public bool IsChildOf(Transform p) => this == p || (_parent != null && _parent.IsChildOf(p));
-
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         internal void TakeOver(Transform old)
@@ -92,15 +72,5 @@ namespace UnityEngine
     public sealed class RectTransform : Transform
     {
         public Vector2 anchoredPosition { get => localPosition; set => localPosition = new Vector3(value.x, value.y, localPosition.z); }
-
-        public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
-
-        public Vector2 anchorMin { get; set; }
-
-        public Vector2 anchorMax { get; set; }
-
-        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
-
-        public Rect rect => new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
     }
 }
