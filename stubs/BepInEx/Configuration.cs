@@ -25,14 +25,11 @@ namespace BepInEx.Configuration
 
         public bool SaveOnConfigSet { get; set; } = true;
 
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
-            Bind(section, key, defaultValue, new ConfigDescription(description));
-
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             ConfigEntry<T> existing = entries.OfType<ConfigEntry<T>>().FirstOrDefault(e => e.Definition.Section == section && e.Definition.Key == key);
             if (existing != null) return existing;
-            var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, configDescription);
+            var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, description);
             if (stored.TryGetValue((section, key), out string text))
             {
                 try { entry.SetSilently((T)ConfigEntryBase.Parse(text, typeof(T))); }
@@ -60,7 +57,7 @@ namespace BepInEx.Configuration
                 foreach ((string, string) key in section)
                 {
                     ConfigEntryBase e = entries.FirstOrDefault(x => x.Definition.Section == key.Item1 && x.Definition.Key == key.Item2);
-                    if (!string.IsNullOrEmpty(e?.Description?.Description)) sb.Append("## ").AppendLine(e.Description.Description.Replace("\n", "\n## "));
+                    if (!string.IsNullOrEmpty(e?.Description)) sb.Append("## ").AppendLine(e.Description.Replace("\n", "\n## "));
                     if (e != null) sb.Append("# Setting type: ").AppendLine(e.SettingType.Name).Append("# Default value: ").AppendLine(ConfigEntryBase.Format(e.DefaultValue));
                     sb.Append(key.Item2).Append(" = ").AppendLine(stored[key]).AppendLine();
                 }
@@ -96,27 +93,9 @@ namespace BepInEx.Configuration
         public string Key { get; }
     }
 
-    public class ConfigDescription
-    {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
-        {
-            Description = description;
-            AcceptableValues = acceptableValues;
-        }
-
-        public string Description { get; }
-
-        public AcceptableValueBase AcceptableValues { get; }
-    }
-
-    public abstract class AcceptableValueBase
-    {
-        public abstract object Clamp(object value);
-    }
-
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type type, object defaultValue, ConfigDescription description)
+        protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, Type type, object defaultValue, string description)
         {
             ConfigFile = file;
             Definition = definition;
@@ -129,7 +108,7 @@ namespace BepInEx.Configuration
 
         public ConfigDefinition Definition { get; }
 
-        public ConfigDescription Description { get; }
+        public string Description { get; }
 
         public Type SettingType { get; }
 
@@ -152,7 +131,7 @@ namespace BepInEx.Configuration
     {
         private T value;
 
-        internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
+        internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, string description)
             : base(file, definition, typeof(T), defaultValue, description)
         {
             value = defaultValue;
@@ -165,7 +144,6 @@ namespace BepInEx.Configuration
             get => value;
             set
             {
-                if (Description?.AcceptableValues != null) value = (T)Description.AcceptableValues.Clamp(value);
                 if (Equals(this.value, value)) return;
                 this.value = value;
                 if (ConfigFile.SaveOnConfigSet) ConfigFile.Save();
@@ -175,7 +153,6 @@ namespace BepInEx.Configuration
 
         public override object BoxedValue { get => Value; set => Value = (T)value; }
 
-        internal void SetSilently(T v) =>
-            value = Description?.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(v) : v;
+        internal void SetSilently(T v) => value = v;
     }
 }
