@@ -28,7 +28,7 @@ public class Plugin : BaseUnityPlugin
         Instance = this;
         Log = Logger;
         ServerMain.RegisterServerReceiver(SERVER_WHINE, OnServerReceive);
-        ClientMain.RegisterClientReceiver(CLIENT_WHINE, OnClientReceive, false);
+        ClientMain.RegisterClientReceiver(CLIENT_WHINE, OnClientReceive, true);
         new Harmony("com.modder.vforwhiningmp").PatchAll();
         Log.LogInfo("V for Whining Multiplayer loaded!");
     }
@@ -42,8 +42,8 @@ public class Plugin : BaseUnityPlugin
         Util.TryGetLocalBody(out localBody);
         var isLocal = localBody != null && (ushort)NetPlayer.GetClientIdFromBody(localBody) == (ushort)senderClientId;
 
-        // The host's own player hears nothing here, since its client also gets the relay and plays
-        // the sound there. Other players' whines play with sound on the host.
+        // The host's own player hears nothing here, since its own press already played the sound;
+        // its client skips the relay. Other players' whines play with sound on the host.
         if (isLocal)
         {
             PlayWhineOnBody(senderBody, false);

@@ -110,7 +110,7 @@ namespace Mods.Tests
         public void HostPlaysARemoteWhineOnItsBodyAndRelaysItUnlessDead()
         {
             Body other = Remote(1);
-            Assert.Contains("PlayClipAtPoint remote pain at (3.00, 0.00, 0.00)", Deliver(1, 40050));
+            Assert.Single(Deliver(1, 40050).Split('\n'), l => l.Contains("PlayClipAtPoint remote pain at (3.00, 0.00, 0.00)"));
             Assert.True(other.specialCrying);
             Assert.Equal(0.5f, other.eatTime);
             Assert.Equal(new[] { ((ushort)1, (ushort)40051, (ushort)1) }, Sent());
