@@ -34,6 +34,11 @@ namespace Host
             Camera.gameObject.AddComponent<UnityEngine.Camera>().tag = "MainCamera";
             Backpack = new GameObject("Backpack").AddComponent<Container>();
             Camera.currentContainer = Backpack;
+            Camera.radialMenu = new GameObject("Radial Menu", typeof(RectTransform)).GetComponent<RectTransform>();
+            Camera.tradeMenu = new GameObject("Trade Menu");
+            Camera.tradeMenu.SetActive(false);
+            Camera.craftingPanel = new GameObject("Crafting Panel");
+            Camera.craftingPanel.SetActive(false);
 
             var pauseMenu = new GameObject("Pause Menu");
             Pause = pauseMenu.AddComponent<PauseHandler>();
@@ -59,7 +64,24 @@ namespace Host
                 ((RectTransform)piece.transform).anchoredPosition = at;
                 piece.GetComponent<Image>().sprite = shrapnelArt;
             }
-            new GameObject("World").AddComponent<WorldGeneration>();
+            var world = new GameObject("World").AddComponent<WorldGeneration>();
+            // The map's rock on the Ground layer: its two side walls.
+            foreach ((float x, float y, float width, float height) in new[] { (-world.halfWidth - 1f, 0f, 2f, 2f * world.halfHeight + 4f), (world.halfWidth + 1f, 0f, 2f, 2f * world.halfHeight + 4f) })
+            {
+                var rock = new GameObject("Rock") { layer = LayerMask.NameToLayer("Ground") };
+                rock.transform.SetParent(world.transform);
+                rock.transform.position = new Vector3(x, y);
+                rock.AddComponent<BoxCollider2D>().size = new Vector2(width, height);
+            }
+            // The save panel shown at the bottom of a layer, closed, with its buttons side by side.
+            world.savePanel = new GameObject("Save Panel");
+            world.savePanel.SetActive(false);
+            foreach (float x in new[] { 0f, -100f, 100f })
+            {
+                var button = new GameObject("Button", typeof(RectTransform), typeof(Button));
+                button.transform.SetParent(world.savePanel.transform);
+                ((RectTransform)button.transform).anchoredPosition = new Vector2(x, -20f);
+            }
             new GameObject("Settings Menu").AddComponent<SettingsMenu>();
             GameConsole = new GameObject("Console").AddComponent<ConsoleScript>();
             CreatePrefabs();

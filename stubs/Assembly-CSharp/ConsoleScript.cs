@@ -32,14 +32,25 @@ public class ConsoleScript : MonoBehaviour
         Debug.Log(text);
     }
 
-    /// <summary>Not the game's API: runs a typed line; the command named by its first word gets the line's words.</summary>
+    /// <summary>Not the game's API: runs a typed line; the command named by its first word gets the line's words.
+    /// A command's exception is logged, and the console goes on.</summary>
     public void RunLine(string line)
     {
         string[] args = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (args.Length == 0) return;
         Command command = Commands.Find(c => c.name == args[0]);
         if (command == null) LogToConsole("Unknown command: " + args[0]);
-        else command.action(args);
+        else
+        {
+            try
+            {
+                command.action(args);
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+            }
+        }
     }
 }
 

@@ -47,17 +47,14 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent);
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            T copy = (T)Clone(original, null);
-            (copy as GameObject ?? (copy as Component)?.gameObject).transform.position = position;
-            return copy;
-        }
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Instantiate(original, position, rotation, null);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
         {
             T copy = (T)Clone(original, parent);
-            (copy as GameObject ?? (copy as Component)?.gameObject).transform.position = position;
+            Transform transform = (copy as GameObject ?? (copy as Component)?.gameObject).transform;
+            transform.position = position;
+            transform.rotation = rotation;
             return copy;
         }
 

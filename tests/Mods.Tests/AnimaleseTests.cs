@@ -120,6 +120,8 @@ namespace Mods.Tests
                 Assert.Contains("Succesfully set pitch to 1.5", log.Text);
                 GameWorld.RunConsoleLine("animalese");
                 Assert.Contains("Insufficent arguments! Expect: animalese {pitch}", log.Text);
+                GameWorld.RunConsoleLine("animalese abc");
+                Assert.Contains("FormatException", log.Text);
                 Body body = GameWorld.Camera.body;
                 GameWorld.Camera.body = null;
                 GameWorld.RunConsoleLine("animalese 3");

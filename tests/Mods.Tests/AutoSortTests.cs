@@ -78,14 +78,11 @@ namespace Mods.Tests
 
                 Blocked("game is paused", () => PauseHandler.paused = true, () => PauseHandler.paused = false);
                 Blocked("dragging an item", () => camera.dragItem = backpack.transform.GetChild(0).GetComponent<Item>(), () => camera.dragItem = null);
-                Blocked("trade menu is open", () => camera.tradeMenu = menu, () => camera.tradeMenu = null);
-                Blocked("crafting panel is open", () => camera.craftingPanel = menu, () => camera.craftingPanel = null);
+                Blocked("trade menu is open", () => camera.tradeMenu.SetActive(true), () => camera.tradeMenu.SetActive(false));
+                Blocked("crafting panel is open", () => camera.craftingPanel.SetActive(true), () => camera.craftingPanel.SetActive(false));
                 Blocked("minigame is active", () => MinigameBase.main.currentMinigame = menu.AddComponent<Minigame>(), () => MinigameBase.main.currentMinigame = null);
 
-                menu.SetActive(false);
-                camera.tradeMenu = menu;
                 Game.Press(KeyCode.E);
-                camera.tradeMenu = null;
                 Assert.Equal("machete:1,rock:1", Order(backpack));
 
                 using (var log = new LogCapture())

@@ -437,15 +437,8 @@ namespace Mods.Tests
         {
             WorldGeneration world = WorldGeneration.world;
             var saved = (world.chunkWidth, world.chunkHeight, world.halfWidth, world.halfHeight, world.totalTraveled);
-            (world.chunkWidth, world.chunkHeight, world.halfWidth, world.halfHeight) = (2, 2, 10f, 10f);
+            world.chunkHeight = 5;
             world.totalTraveled += 1000;
-            GameObject[] walls = new[] { -11f, 11f }.Select(x =>
-            {
-                var wall = new GameObject("Wall") { layer = LayerMask.NameToLayer("Ground") };
-                wall.transform.position = new Vector3(x, 0f);
-                wall.AddComponent<BoxCollider2D>().size = new Vector2(2f, 5000f);
-                return wall;
-            }).ToArray();
             Body host = GameWorld.Camera.body;
             Item[] held = host.heldItems.ToArray(), worn = host.wornItems.ToArray();
             GameObject[] before = Roots();
@@ -455,7 +448,7 @@ namespace Mods.Tests
             foreach ((string key, string value) in new[]
             {
                 ("ChallengeTrapDensity", "5"), ("ChallengeTrapMultiplier_beartrap", "0"), ("ChallengeTrapMultiplier_turret", "10"),
-                ("ChallengeElderThornbackCount", "3"), ("ChallengeModeEnabled", "true")
+                ("ChallengeElderThornbackCount", "3"), ("ChallengeRandomSpikeOrientation", "true"), ("ChallengeModeEnabled", "true")
             })
                 Game.SetConfig("meow.catpatch", key, value);
 
@@ -466,12 +459,13 @@ namespace Mods.Tests
             world.generatingWorld = false;
             world.timeSinceFinishedGeneration = 0f;
             Engine.Run(2f);
-            // Density 5: 2 to 2.5 spike stabbers in each of the 4 chunks; 6 to 10 turrets, each beside a wall.
-            Assert.InRange(Spawned("spikestabber").Length, 8, 12);
+            // Density 5: 2 to 2.5 spike stabbers, some turned, in each of the 50 chunks; turrets beside the world's side walls.
+            Assert.InRange(Spawned("spikestabber").Length, 100, 125);
+            Assert.Contains(Spawned("spikestabber"), s => s.transform.rotation.z != 0f);
             Assert.Empty(Spawned("beartrap"));
             GameObject[] turrets = Spawned("turret");
-            Assert.InRange(turrets.Length, 6, 10);
-            Assert.All(turrets, t => Assert.Equal(9f, Mathf.Abs(t.transform.position.x), 3));
+            Assert.NotEmpty(turrets);
+            Assert.All(turrets, t => Assert.Equal(99f, Mathf.Abs(t.transform.position.x), 3));
             Assert.All(turrets, t => Assert.Equal(-Mathf.Sign(t.transform.position.x), t.transform.localScale.x));
             Assert.Equal(3, Spawned("thornbackelder").Length);
 
@@ -491,13 +485,13 @@ namespace Mods.Tests
             Assert.Equal(2, Spawned("medkit").Length);
             world.totalTraveled++;
             Engine.Run(1.5f);
-            Assert.True(Spawned("spikestabber").Length >= spikes + 8);
+            Assert.True(Spawned("spikestabber").Length >= spikes + 100);
             Assert.Equal(2, Spawned("medkit").Length);
 
             foreach ((string key, string value) in new[]
             {
                 ("ChallengeModeEnabled", "false"), ("ChallengeTrapDensity", "1"), ("ChallengeTrapMultiplier_beartrap", "1"),
-                ("ChallengeTrapMultiplier_turret", "1"), ("ChallengeElderThornbackCount", "0")
+                ("ChallengeTrapMultiplier_turret", "1"), ("ChallengeElderThornbackCount", "0"), ("ChallengeRandomSpikeOrientation", "false")
             })
                 Game.SetConfig("meow.catpatch", key, value);
             foreach (Item item in host.heldItems.Concat(host.wornItems).Where(i => i != null).Except(held.Concat(worn)).ToArray()) Object.Destroy(item.gameObject);
@@ -505,7 +499,6 @@ namespace Mods.Tests
             host.wornItems.Clear();
             host.wornItems.AddRange(worn);
             foreach (GameObject g in Roots().Except(before)) Object.Destroy(g);
-            foreach (GameObject wall in walls) Object.Destroy(wall);
             RemovePlayer(5, friend);
             RemovePlayer(6, dead);
             (world.chunkWidth, world.chunkHeight, world.halfWidth, world.halfHeight, world.totalTraveled) = saved;

@@ -29,8 +29,9 @@ namespace Mods.Tests
     {
         private const string Guid = "meow.catpatch";
         private const ushort SpawnMsg = 31050, ServerAckMsg = 31051, ClientAckMsg = 31052, RejectMsg = 31054;
-        private static readonly byte[] Red = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg==");
-        private static readonly byte[] Green = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGNg+M/wHwAEAQH/cetH5QAAAABJRU5ErkJggg==");
+        /// <summary>8x8 images, one colour each.</summary>
+        private static readonly byte[] Red = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAgAAAAICAIAAABLbSncAAAAEUlEQVR42mP4z8CAFTEMLQkAKP8/wc53yE8AAAAASUVORK5CYII=");
+        private static readonly byte[] Green = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAgAAAAICAIAAABLbSncAAAAEElEQVR42mNg+M+AHQ0tCQDpMD/BHYHcAQAAAABJRU5ErkJggg==");
         /// <summary>Two 1x1 frames: red for 130 ms, then blue for 290 ms.</summary>
         private static readonly byte[] Gif = Convert.FromBase64String("R0lGODlhAQABAIAAAP8AAAAA/yH5BAANAAAALAAAAAABAAEAAAICRAEAIfkEAB0AAAAsAAAAAAEAAQAAAgJMAQA7");
         private static readonly string Backend = StartBackend();
@@ -273,6 +274,9 @@ namespace Mods.Tests
             Game.Press(KeyCode.G);
             WaitFor(() => Sprays().Length == 1);
             SpriteRenderer spray = Sprays()[0];
+            // Another player's spray overlaps it down and to the left; the mouse is on the first one's centre.
+            Session.Deliver(Remote(5), Spray(SpawnMsg, Upload(Green), (Vector2)spray.transform.position - Vector2.one));
+            WaitFor(() => Sprays().Length == 2);
             Engine.Run(0.3f);
             Assert.NotEqual(Color.white, spray.color);
 

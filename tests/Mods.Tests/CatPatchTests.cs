@@ -50,24 +50,22 @@ namespace Mods.Tests
             Body friend = new GameObject("Friend").AddComponent<Body>();
             friend.transform.position = GameWorld.Camera.body.transform.position + Vector3.right;
             Session.AddRemotePlayer(7, friend, "Friend");
-            GameObject crafting = new GameObject("Crafting Panel");
             Engine.Run(1.1f);
             Session.Sent.Clear();
 
             GameWorld.GameConsole.active = true;
             Game.Press(KeyCode.H);
             GameWorld.GameConsole.active = false;
-            GameWorld.Camera.craftingPanel = crafting;
+            GameWorld.Camera.craftingPanel.SetActive(true);
             Game.Press(KeyCode.H);
             Assert.DoesNotContain(Session.Sent, m => m.MsgId == 31061);
 
-            GameWorld.Camera.craftingPanel = null;
+            GameWorld.Camera.craftingPanel.SetActive(false);
             Game.Press(KeyCode.H);
             Assert.Contains(Session.Sent, m => m.MsgId == 31061 && m.To == 7);
 
             Session.RemovePlayer(7);
             Object.Destroy(friend.gameObject);
-            Object.Destroy(crafting);
         }
     }
 }

@@ -61,9 +61,7 @@ namespace Mods.Tests
         public void MenuIsLiftedInTheBottomEdgeZoneWithoutStacking()
         {
             PlayerCamera camera = GameWorld.Camera;
-            var menu = new GameObject("Radial Menu", typeof(RectTransform)).GetComponent<RectTransform>();
-            var trade = new GameObject("Trade Menu");
-            camera.radialMenu = menu;
+            RectTransform menu = camera.radialMenu;
             try
             {
                 float Placed(float playerY)
@@ -76,10 +74,10 @@ namespace Mods.Tests
                 // The zone is 2% of the 1000-unit map: 20 units above the bottom at -500.
                 Assert.Equal(0f, Placed(-470f));
                 Assert.Equal(112.5f, Placed(-495f), 3);
-                camera.tradeMenu = trade;
+                camera.tradeMenu.SetActive(true);
                 Assert.Equal(112.5f, Placed(-495f), 3);
                 Assert.Equal(150f, Placed(-500f), 3);
-                camera.tradeMenu = null;
+                camera.tradeMenu.SetActive(false);
 
                 Settings.Get<SettingBool>("inventoryedgefix").value = false;
                 Assert.Equal(0f, Placed(-495f));
@@ -88,29 +86,18 @@ namespace Mods.Tests
             {
                 Settings.Get<SettingBool>("inventoryedgefix").value = true;
                 camera.body.transform.position = Vector3.zero;
-                camera.tradeMenu = null;
-                camera.radialMenu = null;
-                Object.Destroy(menu.gameObject);
-                Object.Destroy(trade);
+                camera.tradeMenu.SetActive(false);
+                Engine.Frame();
             }
         }
 
         [Fact]
         public void SaveButtonsMoveApartWhileThePanelIsOpen()
         {
-            PlayerCamera camera = GameWorld.Camera;
-            var panel = new GameObject("Save Panel");
-            float[] xs = { 40f, -100f, 100f };
-            RectTransform[] buttons = xs.Select(x =>
-            {
-                var button = new GameObject("Button", typeof(RectTransform), typeof(Button)).GetComponent<RectTransform>();
-                button.SetParent(panel.transform);
-                button.anchoredPosition = new Vector2(x, -20f);
-                return button;
-            }).ToArray();
-            camera.radialMenu = new GameObject("Radial Menu", typeof(RectTransform)).GetComponent<RectTransform>();
-            WorldGeneration.world.savePanel = panel;
+            GameObject panel = WorldGeneration.world.savePanel;
+            RectTransform[] buttons = panel.GetComponentsInChildren<Button>(true).Select(b => (RectTransform)b.transform).ToArray();
             SettingBool move = Settings.Get<SettingBool>("inventoryedgefixmovebuttons");
+            panel.SetActive(true);
             try
             {
                 string Xs()
@@ -119,25 +106,22 @@ namespace Mods.Tests
                     return string.Join(",", buttons.Select(b => b.anchoredPosition.x));
                 }
 
-                Assert.Equal("40,-100,100", Xs());
+                Assert.Equal("0,-100,100", Xs());
                 move.value = true;
-                Assert.Equal("40,-250,250", Xs());
-                Assert.Equal("40,-250,250", Xs());
+                Assert.Equal("0,-250,250", Xs());
+                Assert.Equal("0,-250,250", Xs());
                 panel.SetActive(false);
-                Assert.Equal("40,-100,100", Xs());
+                Assert.Equal("0,-100,100", Xs());
                 panel.SetActive(true);
-                Assert.Equal("40,-250,250", Xs());
+                Assert.Equal("0,-250,250", Xs());
                 move.value = false;
-                Assert.Equal("40,-100,100", Xs());
+                Assert.Equal("0,-100,100", Xs());
             }
             finally
             {
                 move.value = false;
+                panel.SetActive(false);
                 Engine.Frame();
-                WorldGeneration.world.savePanel = null;
-                Object.Destroy(camera.radialMenu.gameObject);
-                camera.radialMenu = null;
-                Object.Destroy(panel);
             }
         }
     }
