@@ -66,12 +66,12 @@ namespace Host
             }
             var world = new GameObject("World").AddComponent<WorldGeneration>();
             // The map's rock on the Ground layer: its two side walls.
-            foreach ((float x, float y, float width, float height) in new[] { (-world.halfWidth - 1f, 0f, 2f, 2f * world.halfHeight + 4f), (world.halfWidth + 1f, 0f, 2f, 2f * world.halfHeight + 4f) })
+            foreach (float x in new[] { -world.halfWidth - 1f, world.halfWidth + 1f })
             {
                 var rock = new GameObject("Rock") { layer = LayerMask.NameToLayer("Ground") };
                 rock.transform.SetParent(world.transform);
-                rock.transform.position = new Vector3(x, y);
-                rock.AddComponent<BoxCollider2D>().size = new Vector2(width, height);
+                rock.transform.position = new Vector3(x, 0f);
+                rock.AddComponent<BoxCollider2D>().size = new Vector2(2f, 2f * world.halfHeight + 4f);
             }
             // The save panel shown at the bottom of a layer, closed, with its buttons side by side.
             world.savePanel = new GameObject("Save Panel");

@@ -131,8 +131,8 @@ namespace CatPatchspace
 
         public GifAnimationData(Texture2D[] frames, float[] frameSeconds)
         {
-            Frames = frames ?? new Texture2D[0];
-            FrameSeconds = frameSeconds ?? new float[0];
+            Frames = frames;
+            FrameSeconds = frameSeconds;
             for (int i = 0; i < FrameSeconds.Length; i++)
                 TotalSeconds += FrameSeconds[i];
         }

@@ -25,7 +25,7 @@ namespace CatPatchspace
         /// </summary>
         public string ChooseHugAcceptedLine(Body requesterBody, Body targetBody)
         {
-            if (requesterBody == null || targetBody == null || HugLines.Count == 0)
+            if (requesterBody == null || targetBody == null)
                 return "";
 
             return HugLines[Random.Range(0, HugLines.Count)];

@@ -39,17 +39,18 @@ public class ConsoleScript : MonoBehaviour
         string[] args = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (args.Length == 0) return;
         Command command = Commands.Find(c => c.name == args[0]);
-        if (command == null) LogToConsole("Unknown command: " + args[0]);
-        else
+        if (command == null)
         {
-            try
-            {
-                command.action(args);
-            }
-            catch (Exception e)
-            {
-                Debug.LogException(e);
-            }
+            LogToConsole("Unknown command: " + args[0]);
+            return;
+        }
+        try
+        {
+            command.action(args);
+        }
+        catch (Exception e)
+        {
+            Debug.LogException(e);
         }
     }
 }

@@ -87,7 +87,6 @@ namespace Mods.Tests
                 Settings.Get<SettingBool>("inventoryedgefix").value = true;
                 camera.body.transform.position = Vector3.zero;
                 camera.tradeMenu.SetActive(false);
-                Engine.Frame();
             }
         }
 
