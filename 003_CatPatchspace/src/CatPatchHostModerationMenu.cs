@@ -34,6 +34,7 @@ namespace CatPatchspace
         private static double _statusUntil;
         private static Vector2 _sidePanelScroll;
         private static string _activeSliderKey;
+        private static Rect _tabContentScreenRect;
         /// <summary>
         /// Mute state lives only in memory and is keyed by client id. It does not survive a
         /// restart, and a reconnect that brings a new client id loses it.
@@ -737,6 +738,7 @@ namespace CatPatchspace
             // A fixed 2200 px virtual height is used for all tabs. Content longer than that is cut
             // off at the bottom of the scroll area.
             Rect viewRect = new Rect(0f, 0f, Mathf.Max(120f, contentRect.width - 44f), 2200f);
+            _tabContentScreenRect = GUIUtility.GUIToScreenRect(contentRect);
             _scroll = GUI.BeginScrollView(contentRect, _scroll, viewRect, false, true);
 
             float y = 0f;
@@ -1238,7 +1240,8 @@ namespace CatPatchspace
 
             Event current = Event.current;
             Vector2 cursor = KrokoshaCasualtiesMP.UIBullshit.GetCursorPosInGUI();
-            bool mouseInSlider = screenSliderRect.Contains(cursor);
+            // A row scrolled out of the visible area is clipped, so it cannot take the press.
+            bool mouseInSlider = screenSliderRect.Contains(cursor) && _tabContentScreenRect.Contains(cursor);
 
             // The MouseDown is consumed so the window drag and the scroll view do not also react
             // to the same press.

@@ -105,6 +105,12 @@ namespace CatPatchspace
             if (!CatPatchHostCompatibility.CanSendHostFeature("Emotes"))
                 return;
 
+            // The host drops a request its body checks refuse without a reply, so one that the
+            // local body already fails is not sent, or its silence would mark the host missing.
+            Body localBody;
+            if (!TryGetBody(local.clientId, out localBody) || !CanStartEmote(localBody))
+                return;
+
             // Only the latest request is tracked; a host start for this player clears it, and if
             // none arrives within 3 s the host is marked as missing the feature.
             _pendingClientRequest = new PendingClientEmoteRequest

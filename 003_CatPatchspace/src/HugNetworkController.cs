@@ -523,8 +523,11 @@ namespace CatPatchspace
         private void ReceiveStartLocal(knetid clientA, knetid clientB, float duration, string hugLine)
         {
             CatPatchHostCompatibility.MarkHostResponded();
-            ClearPendingClientRequest();
-            _promptState.Clear();
+            if (IsLocalClient(clientA) || IsLocalClient(clientB))
+            {
+                ClearPendingClientRequest();
+                _promptState.Clear();
+            }
             _visualController.Start(clientA, clientB, duration);
             _talkerCatPatch.PlayHugAcceptedLine(clientA, hugLine);
         }

@@ -197,12 +197,12 @@ namespace CatPatchspace
                 return;
             }
 
-            // The fallback list may include a limb that is already assigned to another slot.
+            // Limbs already assigned to a slot are left out, so no limb gets two targets.
             var armLimbs = new System.Collections.Generic.List<Limb>();
             for (int i = 0; i < body.limbs.Length; i++)
             {
                 Limb limb = body.limbs[i];
-                if (limb == null || !limb.isArm || limb.dismembered)
+                if (limb == null || !limb.isArm || limb.dismembered || limb == leftForearm || limb == leftHand || limb == rightForearm || limb == rightHand)
                 {
                     continue;
                 }
@@ -210,24 +210,25 @@ namespace CatPatchspace
                 armLimbs.Add(limb);
             }
 
-            if (leftForearm == null && armLimbs.Count > 0)
+            int next = 0;
+            if (leftForearm == null && armLimbs.Count > next)
             {
-                leftForearm = armLimbs[0];
+                leftForearm = armLimbs[next++];
             }
 
-            if (leftHand == null && armLimbs.Count > 1)
+            if (leftHand == null && armLimbs.Count > next)
             {
-                leftHand = armLimbs[1];
+                leftHand = armLimbs[next++];
             }
 
-            if (rightForearm == null && armLimbs.Count > 2)
+            if (rightForearm == null && armLimbs.Count > next)
             {
-                rightForearm = armLimbs[2];
+                rightForearm = armLimbs[next++];
             }
 
-            if (rightHand == null && armLimbs.Count > 3)
+            if (rightHand == null && armLimbs.Count > next)
             {
-                rightHand = armLimbs[3];
+                rightHand = armLimbs[next++];
             }
         }
 

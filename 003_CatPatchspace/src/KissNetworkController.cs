@@ -262,6 +262,9 @@ namespace CatPatchspace
                 ExpiresAt = Time.realtimeSinceStartupAsDouble + 8.0
             };
 
+            // The requester hears back at once, so its 3-second wait does not take a target that
+            // answers later for a host without this feature.
+            SendAlertToClient(requesterClientId, "Kiss request sent to " + SafePlayerName(target) + ".");
             SendPromptToClient(targetClientId, requesterClientId, SafePlayerName(requester));
         }
 
@@ -438,14 +441,17 @@ namespace CatPatchspace
         }
 
         /// <summary>
-        /// Runs on every client, the host included. Starting clears both the outgoing wait and any
-        /// open prompt.
+        /// Runs on every client, the host included. A start that involves the local player clears
+        /// both its outgoing wait and any open prompt.
         /// </summary>
         private void ReceiveStartLocal(knetid clientA, knetid clientB, float duration, string kissLine)
         {
             CatPatchHostCompatibility.MarkHostResponded();
-            _pendingClientRequest = null;
-            _promptState.Clear();
+            if (IsLocalClient(clientA) || IsLocalClient(clientB))
+            {
+                _pendingClientRequest = null;
+                _promptState.Clear();
+            }
             _visualController.Start(clientA, clientB, duration);
             // The line plays 1 second into the 2.2-second animation.
             _dialogue.PlayLineDelayed(clientA, kissLine, 1f);

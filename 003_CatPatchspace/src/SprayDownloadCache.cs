@@ -75,6 +75,7 @@ namespace CatPatchspace
             while (true)
             {
                 CompletedDownload completed;
+                List<Action<byte[]>> callbacks = null;
 
                 lock (_lock)
                 {
@@ -88,14 +89,9 @@ namespace CatPatchspace
 
                     if (completed.ImageBytes != null && completed.ImageBytes.Length > 0)
                         _cachedBytes[completed.SprayId] = completed.ImageBytes;
-                }
 
-                List<Action<byte[]>> callbacks = null;
-
-                // The callback list is detached in its own lock step; a request arriving between
-                // the two locks finds the bytes cached and is served directly.
-                lock (_lock)
-                {
+                    // The callback list is detached in the same lock step, so a later request
+                    // either finds the bytes cached or starts a new list with its own download.
                     if (_callbacksBySprayId.TryGetValue(completed.SprayId, out callbacks))
                         _callbacksBySprayId.Remove(completed.SprayId);
                 }

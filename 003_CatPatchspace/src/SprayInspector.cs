@@ -434,20 +434,28 @@ namespace CatPatchspace
             savedPath = "";
             error = "";
 
-            byte[] bytes;
-            string extension;
-            if (!TryGetDownloadBytes(spray, out bytes, out extension, out error))
+            try
+            {
+                byte[] bytes;
+                string extension;
+                if (!TryGetDownloadBytes(spray, out bytes, out extension, out error))
+                    return false;
+
+                string directory = GetSprayDirectory();
+                Directory.CreateDirectory(directory);
+
+                string baseName = BuildDownloadBaseName(spray);
+                string path = GetUniqueDownloadPath(directory, baseName, extension);
+                // An I/O error, a locked source or a read-only folder is reported as the error.
+                File.WriteAllBytes(path, bytes);
+                savedPath = path;
+                return true;
+            }
+            catch (Exception ex)
+            {
+                error = ex.Message;
                 return false;
-
-            string directory = GetSprayDirectory();
-            Directory.CreateDirectory(directory);
-
-            string baseName = BuildDownloadBaseName(spray);
-            string path = GetUniqueDownloadPath(directory, baseName, extension);
-            // May throw on I/O errors; the caller does not catch them.
-            File.WriteAllBytes(path, bytes);
-            savedPath = path;
-            return true;
+            }
         }
 
         private static bool TryGetDownloadBytes(SprayInstance spray, out byte[] bytes, out string extension, out string error)

@@ -148,8 +148,8 @@ namespace CatPatchspace
             }
 
             knetid localClientId = NetPlayer.LOCAL_PLAYER != null ? NetPlayer.LOCAL_PLAYER.clientId : new knetid((ushort)0);
-            // The echo key is recorded only when local image bytes produced a sprite right away.
-            // The backend path returns false.
+            // The echo key is recorded when the spray was placed here, from local image bytes or
+            // through the backend download, so the host's echo does not draw it again.
             if (SpawnLocalSprayFromBestSource(sprayId, localImageBytes, position, (ushort)localClientId, sourceFilePath))
             {
                 _localClientSprayKeys.Add(BuildSprayInstanceKey(sprayId, position));
@@ -455,9 +455,8 @@ namespace CatPatchspace
             }
 
             SpawnLocalSprayFromBackend(sprayId, position, ownerClientId);
-            // Returns false even though the backend download may still spawn the sprite later.
-            // Callers treat false as "not placed from local bytes".
-            return false;
+            // The backend download spawns the sprite later, so it counts as placed.
+            return true;
         }
 
         private void SpawnLocalSprayFromBackend(string sprayId, Vector2 position, ulong ownerClientId)

@@ -28,6 +28,11 @@ namespace InventoryVisibilityFix
         private const float MaxThreshold = 0.05f;
         private const float DefaultOffset = 150f;
         private const float LegacyDefaultOffset = 200f;
+        /// <summary>
+        /// Set once the offset has been registered or normalized, after which a stored 200 is the
+        /// player's own choice and not the old default.
+        /// </summary>
+        private const string OffsetLegacyCheckedKey = "inventoryedgefixoffsetlegacychecked";
         private const float MinOffset = 50f;
         private const float MaxOffset = 500f;
 
@@ -129,6 +134,9 @@ namespace InventoryVisibilityFix
                 NormalizeOffsetSetting(settings);
             }
 
+            PlayerPrefs.SetInt(OffsetLegacyCheckedKey, 1);
+            PlayerPrefs.Save();
+
             if (!Contains(settings, MoveSaveButtonsSettingName))
             {
                 settings.Add(CreateMoveSaveButtonsSetting());
@@ -225,8 +233,9 @@ namespace InventoryVisibilityFix
             setting.min = MinOffset;
             setting.max = MaxOffset;
             setting.formatValue = FormatPixelValue;
-            // A stored 200 becomes 150 instead of being kept, since 200 is within range.
-            if (Mathf.Approximately(setting.value, LegacyDefaultOffset))
+            // A stored 200 is the old default only until the first check; 200 is within range, so
+            // one chosen after that is kept.
+            if (PlayerPrefs.GetInt(OffsetLegacyCheckedKey, 0) == 0 && Mathf.Approximately(setting.value, LegacyDefaultOffset))
             {
                 setting.value = DefaultOffset;
                 return;

@@ -14,8 +14,8 @@ namespace ShrapnelVariants
 	internal static class ShrapnelMinigameStartPatch
 	{
 		/// <summary>
-		/// Keyed by minigame instance. An entry is removed only once the limb's shrapnel reaches
-		/// zero.
+		/// Keyed by minigame instance. An entry is removed once the limb's shrapnel reaches zero, or
+		/// at the next start once its minigame was closed and destroyed.
 		/// </summary>
 		internal static readonly Dictionary<ShrapnelMinigame, List<(RectTransform, ShrapnelVisualCategory)>> SessionVisuals = new Dictionary<ShrapnelMinigame, List<(RectTransform, ShrapnelVisualCategory)>>();
 
@@ -60,6 +60,13 @@ namespace ShrapnelVariants
 					ShrapnelVisualCategory category = categories[i - hiddenCount];
 					image.sprite = ShrapnelState.ResolveSprite(category, image.sprite);
 					session.Add((objects[i], category));
+				}
+			}
+			foreach (ShrapnelMinigame closed in new List<ShrapnelMinigame>(SessionVisuals.Keys))
+			{
+				if (!(bool)closed)
+				{
+					SessionVisuals.Remove(closed);
 				}
 			}
 			SessionVisuals[__instance] = session;

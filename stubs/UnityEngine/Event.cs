@@ -49,7 +49,8 @@ namespace UnityEngine
             if (e.type == EventType.Repaint && Input.mouseScrollDelta != Vector2.zero)
             {
                 e.type = EventType.ScrollWheel;
-                e.delta = Input.mouseScrollDelta;
+                // Positive y scrolls down, the opposite of Input.mouseScrollDelta.
+                e.delta = Input.mouseScrollDelta * -1f;
             }
             current = e;
         }

@@ -193,6 +193,13 @@ namespace UnityEngine
 
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical)
         {
+            // The wheel over the view scrolls it 20 px a step, within its content.
+            Event e = Event.current;
+            if (e != null && e.type == EventType.ScrollWheel && position.Contains(e.mousePosition))
+            {
+                scrollPosition.y = Mathf.Clamp(scrollPosition.y + e.delta.y * 20f, 0f, Mathf.Max(0f, viewRect.height - position.height));
+                e.Use();
+            }
             offsets.Push(ToScreen(position).position - scrollPosition);
             return scrollPosition;
         }

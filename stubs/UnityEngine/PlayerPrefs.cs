@@ -21,6 +21,10 @@ namespace UnityEngine
 
         public static void SetString(string key, string value) => Values[key] = value ?? "";
 
+        public static int GetInt(string key, int defaultValue = 0) => int.TryParse(GetString(key, null), out int v) ? v : defaultValue;
+
+        public static void SetInt(string key, int value) => SetString(key, value.ToString());
+
         public static void DeleteKey(string key) => Values.Remove(key);
 
         public static void Save()

@@ -401,6 +401,12 @@ namespace Mods.Tests
             Click("Random spike trap orientation");
             Drag("Trap amount", 2.4f / 4.9f);
             Drag("Beartrap", 0f);
+            // The last rows lie below the visible area: the wheel over it brings them up.
+            Input.mousePosition = new Vector3(1000f, 700f, 0f);
+            Input.mouseScrollDelta = new Vector2(0f, -20f);
+            Engine.Frame();
+            Input.mouseScrollDelta = Vector2.zero;
+            Engine.Frame();
             Drag("Elder thornbacks", 0.25f);
             GUI.Type("Starter kit item IDs", "medkit, pistol");
             Engine.Frame();

@@ -262,7 +262,7 @@ namespace Mods.Tests
             Body friend = Remote(41, 1f, "Friend");
 
             Deliver(41, 31070, Session.HostId);
-            Assert.Equal(new[] { "Host does not have a kiss key bound." }, Alerts(41, 31074));
+            Assert.Equal(new[] { "Kiss request sent to Host.", "Host does not have a kiss key bound." }, Alerts(41, 31074));
 
             KeyBinds.cachedBinds["cat_patch_kiss"] = KeyCode.K;
             Deliver(41, 31070, Session.HostId);
@@ -350,6 +350,16 @@ namespace Mods.Tests
             Engine.Frame();
             Assert.Equal(("ExperimentSit", 0.99f), Pose(host, 0));
             Assert.True(host.eyeCloseTime > 0f);
+
+            // A crouching player asks nothing, so the host's silent refusal never marks it missing.
+            body.standing = false;
+            Assert.True(PickEmote(0));
+            Engine.Run(3.1f);
+            body.standing = true;
+            Assert.Empty(Sent(Session.HostId, 31080));
+            Assert.DoesNotContain(HostMissing, log.Text);
+            PickEmote(0);
+            Assert.Equal("sit", Sent(Session.HostId, 31080).Single().GetLargeString());
 
             Session.StartOffline(body);
             Engine.Frame();

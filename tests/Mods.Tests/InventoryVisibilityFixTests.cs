@@ -47,6 +47,7 @@ namespace Mods.Tests
                     return new[] { Settings.Get<SettingFloat>("inventoryedgefixthreshold").value, Settings.Get<SettingFloat>("inventoryedgefixoffset").value };
                 }
 
+                PlayerPrefs.DeleteKey("inventoryedgefixoffsetlegacychecked");
                 Assert.Equal(new[] { 0.02f, 150f }, Loaded(0.25f, 200f));
                 Assert.Equal(new[] { 0.05f, 500f }, Loaded(0.3f, 900f));
                 Assert.Equal(new[] { 0.03f, 80f }, Loaded(0.03f, 80f));

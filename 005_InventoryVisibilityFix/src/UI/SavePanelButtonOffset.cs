@@ -59,7 +59,7 @@ namespace InventoryVisibilityFix.UI
 
         private static bool EnsureTracked(GameObject savePanel)
         {
-            if (trackedPanel == savePanel && leftButton != null && rightButton != null)
+            if (trackedPanel == savePanel && leftButton != null && rightButton != null && leftButton != rightButton)
             {
                 return true;
             }
