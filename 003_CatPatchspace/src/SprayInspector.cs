@@ -446,13 +446,13 @@ namespace CatPatchspace
 
                 string baseName = BuildDownloadBaseName(spray);
                 string path = GetUniqueDownloadPath(directory, baseName, extension);
-                // An I/O error, a locked source or a read-only folder is reported as the error.
                 File.WriteAllBytes(path, bytes);
                 savedPath = path;
                 return true;
             }
             catch (Exception ex)
             {
+                // A locked source, a read-only folder or a full disk is reported as the error.
                 error = ex.Message;
                 return false;
             }
