@@ -25,7 +25,7 @@ namespace Animalese
             List<string> files = new List<string>(Directory.GetFiles("BepInEx/plugins/animalese/"));
             // The links file is removed here so it is not loaded as audio; the literal path must
             // match what GetFiles returns.
-            bool generated = files.Remove("BepInEx/plugins/animalese/00_links.json");
+            bool hasLinks = files.Remove("BepInEx/plugins/animalese/00_links.json");
             (char, bool)[] names = new (char, bool)[files.Count];
             for (int i = 0; i < files.Count; i++)
             {
@@ -42,7 +42,7 @@ namespace Animalese
                     clips.Add(it.Item1, LoadAudio(it.Item1.ToString()));
             }
             // Without a links file, only the loaded clips are used.
-            if (!generated)
+            if (!hasLinks)
             {
                 return;
             }
@@ -72,20 +72,20 @@ namespace Animalese
             // Channels and sample rate are read at their fixed canonical-header offsets.
             int channels = BitConverter.ToInt16(buffer, 22);
             int sampleRate = BitConverter.ToInt32(buffer, 24);
-            int nameIndex = 12;
+            int offset = 12;
             // The scan searches for the "data" chunk id so that extra chunks before it are
             // skipped.
-            while(nameIndex < buffer.Length - 4)
+            while(offset < buffer.Length - 4)
             {
-                if (buffer[nameIndex] == 'd' && buffer[nameIndex + 1] == 'a' && buffer[nameIndex + 2] == 't' && buffer[nameIndex + 3] == 'a')
+                if (buffer[offset] == 'd' && buffer[offset + 1] == 'a' && buffer[offset + 2] == 't' && buffer[offset + 3] == 'a')
                 {
-                    nameIndex += 4;
+                    offset += 4;
                     break;
                 }
-                nameIndex += 1;
+                offset += 1;
             }
-            int blockSize = BitConverter.ToInt32(buffer, nameIndex);
-            nameIndex += 4;
+            int blockSize = BitConverter.ToInt32(buffer, offset);
+            offset += 4;
 
             // Samples are taken as 16-bit PCM; for example, a 96000-byte block gives 48000
             // samples.
@@ -94,7 +94,7 @@ namespace Animalese
             for (var i = 0; i < size; ++i)
             {
                 // Dividing by 32768 maps the 16-bit range onto -1 to just under 1.
-                data[i] = BitConverter.ToInt16(buffer, nameIndex + i * 2) / 32768.0f;
+                data[i] = BitConverter.ToInt16(buffer, offset + i * 2) / 32768.0f;
             }
             var clip = AudioClip.Create(Path.GetFileNameWithoutExtension(absolutePath), size / channels, channels, sampleRate, false);
             clip.SetData(data, 0);
@@ -111,7 +111,7 @@ namespace Animalese
         public float pitch = 1;
     }
     [HarmonyPatch(typeof(Talker), "Update")]
-    internal class TalkerPatch1
+    internal class TalkerUpdatePatch
     {
         private static void Postfix(Talker __instance)
         {
@@ -135,17 +135,17 @@ namespace Animalese
 
             // A sound plays only when the text changes, normally once per revealed letter.
             if (__instance.text.text == talker.lastString) return;
-            (Plugin.talkers[__instance] as TalkerData).lastString = __instance.text.text;
+            talker.lastString = __instance.text.text;
 
             if (0 >= __instance.text.text.Length) return;
             // The newest character picks the clip; letters are lowercased so both cases share one
             // file.
-            char componentInside = __instance.text.text[__instance.text.text.Length - 1];
+            char lastChar = __instance.text.text[__instance.text.text.Length - 1];
 
-            componentInside = char.ToLower(componentInside);
+            lastChar = char.ToLower(lastChar);
 
             AudioClip clip;
-            if (!Plugin.clips.TryGetValue(componentInside, out clip)) return;
+            if (!Plugin.clips.TryGetValue(lastChar, out clip)) return;
 
             float pitch = talker.pitch;
             // Trader characters 1 and 2 get fixed pitches, and these override the stored pitch.
@@ -159,7 +159,7 @@ namespace Animalese
     }
 
     [HarmonyPatch(typeof(Talker), "OnDestroy")]
-    internal class TalkerPatch2
+    internal class TalkerOnDestroyPatch
     {
         private static void Postfix(Talker __instance)
         {
