@@ -64,9 +64,9 @@ namespace InventoryVisibilityFix.UI
                 return;
             }
 
-            Vector2 postedPosition = radialMenu.anchoredPosition;
-            postedPosition.y += offset;
-            radialMenu.anchoredPosition = postedPosition;
+            Vector2 position = radialMenu.anchoredPosition;
+            position.y += offset;
+            radialMenu.anchoredPosition = position;
 
             lastCamera = camera;
             lastRadialMenu = radialMenu;
