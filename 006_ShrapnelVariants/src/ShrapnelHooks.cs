@@ -30,7 +30,7 @@ namespace ShrapnelVariants
 		/// </summary>
 		public static void AddExplosion(Limb limb, int ignoredOriginalAssignment, ExplosionParams param)
 		{
-			if (!(bool)limb || param == null || param.shrapnelChance <= 0f)
+			if (!limb || param == null || param.shrapnelChance <= 0f)
 			{
 				return;
 			}

@@ -26,7 +26,7 @@ namespace ShrapnelVariants
 		private static void Postfix(ShrapnelMinigame __instance)
 		{
 			// Only a minigame that was actually spawned gets its pieces restyled.
-			if (!(bool)Minigame.game?.spawnedMiniGame)
+			if (!Minigame.game?.spawnedMiniGame)
 			{
 				return;
 			}
@@ -53,7 +53,7 @@ namespace ShrapnelVariants
 			for (int i = hiddenCount; i < objects.Count; i++)
 			{
 				Image image = objects[i].GetComponent<Image>();
-				if ((bool)image)
+				if (image)
 				{
 					// Categories are indexed from the first visible piece, so the offset is
 					// hiddenCount.
@@ -64,7 +64,7 @@ namespace ShrapnelVariants
 			}
 			foreach (ShrapnelMinigame closed in new List<ShrapnelMinigame>(SessionVisuals.Keys))
 			{
-				if (!(bool)closed)
+				if (!closed)
 				{
 					SessionVisuals.Remove(closed);
 				}
@@ -148,7 +148,7 @@ namespace ShrapnelVariants
 		{
 			Limb limb = LimbRef(__instance);
 			List<RectTransform> objects = ObjectsRef(__instance);
-			if (!(bool)limb || objects == null || !ShrapnelMinigameStartPatch.SessionVisuals.TryGetValue(__instance, out List<(RectTransform, ShrapnelVisualCategory)> session))
+			if (!limb || objects == null || !ShrapnelMinigameStartPatch.SessionVisuals.TryGetValue(__instance, out List<(RectTransform, ShrapnelVisualCategory)> session))
 			{
 				return;
 			}
@@ -158,7 +158,7 @@ namespace ShrapnelVariants
 			for (int i = 0; i < session.Count; i++)
 			{
 				RectTransform piece = session[i].Item1;
-				if ((bool)piece && piece.anchoredPosition.y < 35f)
+				if (piece && piece.anchoredPosition.y < 35f)
 				{
 					remaining.Add(session[i].Item2);
 				}

@@ -17,7 +17,7 @@ namespace ShrapnelVariants
 		/// </summary>
 		public static void ApplyProfile(Limb limb, ShrapnelProfile profile)
 		{
-			if (!(bool)limb)
+			if (!limb)
 			{
 				return;
 			}
@@ -32,7 +32,7 @@ namespace ShrapnelVariants
 
 		public static void TrimToCount(Limb limb, int count)
 		{
-			if (!(bool)limb)
+			if (!limb)
 			{
 				return;
 			}
@@ -58,7 +58,7 @@ namespace ShrapnelVariants
 
 		public static void SetVisuals(Limb limb, List<ShrapnelVisualCategory> categories)
 		{
-			if (!(bool)limb)
+			if (!limb)
 			{
 				return;
 			}
@@ -77,7 +77,7 @@ namespace ShrapnelVariants
 		/// </summary>
 		public static List<ShrapnelVisualCategory> GetVisuals(Limb limb, int count)
 		{
-			if (!(bool)limb)
+			if (!limb)
 			{
 				// A destroyed or null limb gets an empty list with capacity reserved but no items,
 				// so callers indexing into it must not rely on length.
@@ -101,13 +101,13 @@ namespace ShrapnelVariants
 			switch (category)
 			{
 			case ShrapnelVisualCategory.Metal:
-				if (!(bool)Plugin.MetalSprite)
+				if (!Plugin.MetalSprite)
 				{
 					return original;
 				}
 				return Plugin.MetalSprite;
 			case ShrapnelVisualCategory.Glass:
-				if (!(bool)Plugin.GlassSprite)
+				if (!Plugin.GlassSprite)
 				{
 					return original;
 				}
