@@ -18,13 +18,13 @@ namespace VforWhining
             var key = KeyBinds.GetBind("whining");
             // A missing bind reads as None, so fall back to V rather than never firing.
             if (key == KeyCode.None) key = KeyCode.V;
-            if (Input.GetKeyDown((KeyCode)key))
+            if (Input.GetKeyDown(key))
             {
-                var pS = __instance.body.GetComponent<PantSound>();
+                var pantSound = __instance.body.GetComponent<PantSound>();
                 var field = AccessTools.Field(typeof(PantSound), "body");
                 if(field != null)
                 {
-                    var body = field.GetValue(pS) as Body;
+                    var body = field.GetValue(pantSound) as Body;
                     if (body != null)
                     {
                         // eatTime doubles as the cooldown: a positive value blocks both eating
@@ -34,7 +34,7 @@ namespace VforWhining
                         body.eatTime = 0.5f;
                         // Random.Range with int bounds excludes the upper bound, so the index
                         // stays within painSounds.
-                        Sound.Play(pS.painSounds[UnityEngine.Random.Range(0, pS.painSounds.Length)], __instance.body.transform.position, false, true);
+                        Sound.Play(pantSound.painSounds[UnityEngine.Random.Range(0, pantSound.painSounds.Length)], __instance.body.transform.position, false, true);
                     }
                 }
             }
