@@ -293,15 +293,15 @@ namespace CatPatchspace
 
                         // The settings button appears only in-world with the main menu closed.
                         // Otherwise a blank label holds its slot, so the rows below do not shift.
-                        bool settingsButton = KrokoshaCasualtiesUtils.Util.IsInWorld() && !KrokoshaCasualtiesMP.UIMainMenu.IsOpen();
-                        if (settingsButton)
+                        bool showSettingsButton = KrokoshaCasualtiesUtils.Util.IsInWorld() && !KrokoshaCasualtiesMP.UIMainMenu.IsOpen();
+                        if (showSettingsButton)
                             DrawSettingsButton();
                         else
                             GUILayout.Label(" ");
 
                         DrawHostModerationLayoutButton();
 
-                        DrawConnectedPlayersSection(settingsButton, fontSize);
+                        DrawConnectedPlayersSection(showSettingsButton, fontSize);
                         DrawSidePanelFooter(contentRect, fontSize, wordWrap, stretchHeight);
                     }
                     finally
@@ -603,9 +603,9 @@ namespace CatPatchspace
 
             GUILayout.FlexibleSpace();
 
-            // "halfWidth" is actually 70% of the panel, which leaves the FPS label the remaining
+            // The TPS labels take 70% of the panel width, which leaves the FPS label the remaining
             // 30%.
-            float halfWidth = screenRect.width * 0.7f;
+            float tpsLabelWidth = screenRect.width * 0.7f;
             GUI.skin.label.fontSize = baseFontSize;
             GUI.skin.label.wordWrap = false;
             GUI.skin.label.alignment = TextAnchor.UpperLeft;
@@ -613,13 +613,13 @@ namespace CatPatchspace
             GUILayout.Label("PACKET STABILITY: " + GetConnectionQualityText() + "%");
             GUILayout.EndHorizontal();
             GUILayout.BeginHorizontal();
-            GUILayout.Label("SERVER TPS: " + KrokoshaCasualtiesMP.ClientMain.SERVER_TPS.ToString(), GUILayout.Width(halfWidth));
+            GUILayout.Label("SERVER TPS: " + KrokoshaCasualtiesMP.ClientMain.SERVER_TPS.ToString(), GUILayout.Width(tpsLabelWidth));
             GUILayout.Label("FPS: " + KrokoshaCasualtiesMP.ClientMain.SERVER_FPS.ToString());
             GUILayout.EndHorizontal();
             if (KrokoshaCasualtiesMP.Net.is_client)
             {
                 GUILayout.BeginHorizontal();
-                GUILayout.Label("LOCAL TPS: " + KrokoshaCasualtiesMP.ServerMain.CURRENT_TPS.ToString(), GUILayout.Width(halfWidth));
+                GUILayout.Label("LOCAL TPS: " + KrokoshaCasualtiesMP.ServerMain.CURRENT_TPS.ToString(), GUILayout.Width(tpsLabelWidth));
                 GUILayout.Label("FPS: " + KrokoshaCasualtiesMP.ServerMain.CURRENT_FPS.ToString());
                 GUILayout.EndHorizontal();
             }
@@ -2506,10 +2506,10 @@ namespace CatPatchspace
                 if (limb == null || limb.dismembered)
                     continue;
 
-                string li = (limb.fullName ?? "").ToLowerInvariant();
+                string limbName = (limb.fullName ?? "").ToLowerInvariant();
                 // Only limbs whose full name contains head, arm, hand, leg or foot are cut off,
                 // which leaves the torso attached. Limbs already dismembered are not counted.
-                if (!li.Contains("head") && !li.Contains("arm") && !li.Contains("hand") && !li.Contains("leg") && !li.Contains("foot"))
+                if (!limbName.Contains("head") && !limbName.Contains("arm") && !limbName.Contains("hand") && !limbName.Contains("leg") && !limbName.Contains("foot"))
                     continue;
 
                 limb.Dismember();
@@ -2684,14 +2684,14 @@ namespace CatPatchspace
                 if (limb == null || limb.dismembered)
                     continue;
 
-                string blob = ((limb.fullName ?? "") + " " + (limb.name ?? "")).ToLowerInvariant();
-                if (string.Equals((limb.name ?? "").Trim(), "FootB", StringComparison.OrdinalIgnoreCase) || blob.Contains("footb"))
+                string limbNames = ((limb.fullName ?? "") + " " + (limb.name ?? "")).ToLowerInvariant();
+                if (string.Equals((limb.name ?? "").Trim(), "FootB", StringComparison.OrdinalIgnoreCase) || limbNames.Contains("footb"))
                     return limb;
 
-                if (blob.Contains("left") && blob.Contains("foot"))
+                if (limbNames.Contains("left") && limbNames.Contains("foot"))
                     return limb;
 
-                if (fallback == null && blob.Contains("foot"))
+                if (fallback == null && limbNames.Contains("foot"))
                     fallback = limb;
             }
 
