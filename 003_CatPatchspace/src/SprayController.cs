@@ -198,7 +198,7 @@ namespace CatPatchspace
                 return;
             }
 
-            KeyCode sprayKey = CatPatchKeybinds.GetKeyCode("cat_patch_spray", KeyCode.G);
+            KeyCode sprayKey = CatPatchKeybinds.GetKeyCode(CatPatchKeybinds.SprayAction, CatPatchKeybinds.FallbackSprayKey);
             if (sprayKey == KeyCode.None)
             {
                 CancelSprayInput();

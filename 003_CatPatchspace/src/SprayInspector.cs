@@ -288,7 +288,7 @@ namespace CatPatchspace
             if (CatPatchConsoleGuard.IsGameInputUiActive())
                 return;
 
-            if (!CatPatchKeybinds.GetKeyDown("cat_patch_inspect", KeyCode.I))
+            if (!CatPatchKeybinds.GetKeyDown(CatPatchKeybinds.SprayInspectAction, CatPatchKeybinds.FallbackSprayInspectKey))
                 return;
 
             // The inspect key toggles: pressing it with a preview open closes it even if nothing
