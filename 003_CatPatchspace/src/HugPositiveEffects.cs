@@ -8,7 +8,7 @@ namespace CatPatchspace
     {
         private const double MoodCooldownDurationSeconds = 600.0;
         private const double MoodCooldownFreeWindowSeconds = 10.0;
-        private const float MoodCooldownTailHappiness = 0.7f;
+        private const float MoodCooldownTailStartFraction = 0.7f;
         private const float MoodCooldownFloor = 0.01f;
 
         private readonly Dictionary<knetid, double> _hugCooldownStartedAtByClientId = new Dictionary<knetid, double>();
@@ -55,14 +55,14 @@ namespace CatPatchspace
             if (cooldownDuration <= 0.01)
                 return 1f;
 
-            float tailHappiness = Mathf.Clamp01((float)(elapsedSeconds / cooldownDuration));
-            if (tailHappiness < MoodCooldownTailHappiness)
+            float elapsedFraction = Mathf.Clamp01((float)(elapsedSeconds / cooldownDuration));
+            if (elapsedFraction < MoodCooldownTailStartFraction)
                 return 0f;
 
-            if (tailHappiness >= 1f)
+            if (elapsedFraction >= 1f)
                 return 1f;
 
-            float tailRecoveryT = Mathf.Clamp01((tailHappiness - MoodCooldownTailHappiness) / (1f - MoodCooldownTailHappiness));
+            float tailRecoveryT = Mathf.Clamp01((elapsedFraction - MoodCooldownTailStartFraction) / (1f - MoodCooldownTailStartFraction));
             float eased = Mathf.Pow(tailRecoveryT, 1.6f);
             return Mathf.Lerp(MoodCooldownFloor, 1f, eased);
         }
