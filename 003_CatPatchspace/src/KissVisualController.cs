@@ -166,13 +166,13 @@ namespace CatPatchspace
                 return;
             }
 
-            leftForearm = leftForearm ?? GetFirstArm(body, 0);
-            leftHand = leftHand ?? GetFirstArm(body, 1);
-            rightForearm = rightForearm ?? GetFirstArm(body, 2);
-            rightHand = rightHand ?? GetFirstArm(body, 3);
+            leftForearm = leftForearm ?? GetNthArm(body, 0);
+            leftHand = leftHand ?? GetNthArm(body, 1);
+            rightForearm = rightForearm ?? GetNthArm(body, 2);
+            rightHand = rightHand ?? GetNthArm(body, 3);
         }
 
-        private static Limb GetFirstArm(Body body, int armIndex)
+        private static Limb GetNthArm(Body body, int armIndex)
         {
             if (body == null || body.limbs == null)
             {
