@@ -86,7 +86,7 @@ namespace CatPatchspace
             _sleepingBodies.Clear();
             // FindObjectsOfType skips inactive objects; this is part of why the scan is throttled.
             Body[] allBodies = FindObjectsOfType<Body>();
-            HashSet<Body> aliveBodies = new HashSet<Body>();
+            HashSet<Body> currentSleepers = new HashSet<Body>();
             for (int i = 0; i < allBodies.Length; i++)
             {
                 Body body = allBodies[i];
@@ -94,7 +94,7 @@ namespace CatPatchspace
                     continue;
 
                 _sleepingBodies.Add(body);
-                aliveBodies.Add(body);
+                currentSleepers.Add(body);
                 // The first scan that sees a body asleep records its start time, so start times
                 // are only accurate to one scan interval.
                 if (!_sleepStartedAtByBody.ContainsKey(body))
@@ -106,7 +106,7 @@ namespace CatPatchspace
             {
                 // A destroyed Unity object compares equal to null, so destroyed bodies are also
                 // removed here.
-                if (entry.Key == null || !aliveBodies.Contains(entry.Key))
+                if (entry.Key == null || !currentSleepers.Contains(entry.Key))
                     staleBodies.Add(entry.Key);
             }
 
@@ -189,8 +189,7 @@ namespace CatPatchspace
             }
 
             // Dogpile sleep quality is server-authoritative.
-            bool isServer = KrokoshaScavMultiplayer.is_server;
-            if (isServer)
+            if (KrokoshaScavMultiplayer.is_server)
             {
                 body.forcedSleepQuality = Body.SleepQuality.GOOD;
                 state.AppliedForcedSleepQuality = true;
