@@ -121,8 +121,8 @@ namespace CatPatchspace
 
             NetDataWriter writer = Net.CreateWriter(EmoteRequestMsg);
             writer.Put(emote.Id ?? "", true);
-            LiteNetLib.DeliveryMethod method = DS.RELIABLE;
-            Net.Client_Send(ref method, ref writer);
+            LiteNetLib.DeliveryMethod deliveryMethod = DS.RELIABLE;
+            Net.Client_Send(ref deliveryMethod, ref writer);
         }
 
         private static void OnServerEmoteRequestReceived(knetid senderClientId, ref NetDataReader reader)
@@ -183,9 +183,9 @@ namespace CatPatchspace
             // followed by a string.
             writer.Put((ushort)emoteClientId);
             writer.Put(emoteId ?? "", true);
-            LiteNetLib.DeliveryMethod method = DS.RELIABLE;
+            LiteNetLib.DeliveryMethod deliveryMethod = DS.RELIABLE;
             IEnumerable<knetid> recipients = clientIds;
-            Net.Server_SendToClients(ref method, ref writer, ref recipients);
+            Net.Server_SendToClients(ref deliveryMethod, ref writer, ref recipients);
         }
 
         private void ReceiveStartLocal(knetid emoteClientId, string emoteId)
