@@ -211,7 +211,7 @@ namespace CatPatchspace
                 string json = DownloadString(manifestUrl);
                 CatPatchUpdateManifest manifest = JsonConvert.DeserializeObject<CatPatchUpdateManifest>(json);
                 ValidateManifest(manifest);
-                bool available = IsRemoteVersionNewer(manifest.LatestVersion, "1.0.1");
+                bool available = IsRemoteVersionNewer(manifest.LatestVersion, Plugin.ModVersion);
 
                 lock (Sync)
                 {

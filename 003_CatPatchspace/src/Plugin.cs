@@ -23,7 +23,7 @@ namespace CatPatchspace
         
         internal static ManualLogSource Logger;
         public static Plugin Instance { get; private set; }
-        private readonly Harmony _harmony = new("meow.catpatch");
+        private readonly Harmony _harmony = new(ModGUID);
         private SpraySoundPlayer _soundPlayer;
 
         public void Awake()
