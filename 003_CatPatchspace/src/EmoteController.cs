@@ -60,7 +60,7 @@ namespace CatPatchspace
                 return;
             }
 
-            KeyCode key = CatPatchKeybinds.GetKeyCode("cat_patch_emote_wheel", KeyCode.None);
+            KeyCode key = CatPatchKeybinds.GetKeyCode(CatPatchKeybinds.EmoteWheelAction, KeyCode.None);
             if (key == KeyCode.None)
             {
                 CancelWheel();

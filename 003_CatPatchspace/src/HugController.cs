@@ -80,14 +80,14 @@ namespace CatPatchspace
             // While a prompt is open the hug key accepts it instead of asking someone else.
             if (_promptState.HasIncomingPrompt)
             {
-                if (CatPatchKeybinds.GetKeyDown("cat_patch_hug", KeyCode.H))
+                if (CatPatchKeybinds.GetKeyDown(CatPatchKeybinds.HugAction, KeyCode.H))
                     AnswerIncomingHug(true);
-                else if (CatPatchKeybinds.GetKeyDown("cat_patch_reject_hug", KeyCode.J))
+                else if (CatPatchKeybinds.GetKeyDown(CatPatchKeybinds.HugRejectAction, CatPatchKeybinds.FallbackHugRejectKey))
                     AnswerIncomingHug(false);
                 return;
             }
 
-            if (CatPatchKeybinds.GetKeyDown("cat_patch_hug", KeyCode.H))
+            if (CatPatchKeybinds.GetKeyDown(CatPatchKeybinds.HugAction, KeyCode.H))
                 TrySendHugRequest();
         }
 

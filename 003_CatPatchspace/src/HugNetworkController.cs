@@ -517,7 +517,7 @@ namespace CatPatchspace
             // The ack is sent before the message is shown, so the requester learns of delivery
             // even if showing the message fails.
             SendPromptAck(requesterClientId);
-            HugController.ShowLocalMessage(_promptState.RequesterName + " wants to hug. Press " + CatPatchKeybinds.GetBindName("cat_patch_hug", KeyCode.H) + " to accept or " + CatPatchKeybinds.GetBindName("cat_patch_reject_hug", KeyCode.J) + " to reject.");
+            HugController.ShowLocalMessage(_promptState.RequesterName + " wants to hug. Press " + CatPatchKeybinds.GetBindName(CatPatchKeybinds.HugAction, KeyCode.H) + " to accept or " + CatPatchKeybinds.GetBindName(CatPatchKeybinds.HugRejectAction, CatPatchKeybinds.FallbackHugRejectKey) + " to reject.");
         }
 
         private void ReceiveStartLocal(knetid clientA, knetid clientB, float duration, string hugLine)

@@ -55,7 +55,7 @@ namespace CatPatchspace
             Rect panel = new Rect(Screen.width * 0.5f - 190f, Screen.height * 0.68f, 380f, 62f);
             GUI.Box(panel, "");
             GUI.Label(new Rect(panel.x + 12f, panel.y + 9f, panel.width - 24f, 22f), _promptState.RequesterName + " wants to kiss.");
-            GUI.Label(new Rect(panel.x + 12f, panel.y + 32f, panel.width - 24f, 22f), "Press " + CatPatchKeybinds.GetBindName("cat_patch_kiss", KeyCode.None) + " to accept, or " + CatPatchKeybinds.GetBindName("cat_patch_reject_hug", KeyCode.J) + " to reject.");
+            GUI.Label(new Rect(panel.x + 12f, panel.y + 32f, panel.width - 24f, 22f), "Press " + CatPatchKeybinds.GetBindName(CatPatchKeybinds.KissAction, KeyCode.None) + " to accept, or " + CatPatchKeybinds.GetBindName(CatPatchKeybinds.HugRejectAction, CatPatchKeybinds.FallbackHugRejectKey) + " to reject.");
         }
 
         private void HandleInput()
@@ -69,12 +69,12 @@ namespace CatPatchspace
             // can start.
             if (_promptState.HasIncomingPrompt)
             {
-                if (CatPatchKeybinds.GetKeyDown("cat_patch_kiss", KeyCode.None))
+                if (CatPatchKeybinds.GetKeyDown(CatPatchKeybinds.KissAction, KeyCode.None))
                 {
                     AcceptIncomingKiss();
                 }
 
-                if (CatPatchKeybinds.GetKeyDown("cat_patch_reject_hug", KeyCode.J))
+                if (CatPatchKeybinds.GetKeyDown(CatPatchKeybinds.HugRejectAction, CatPatchKeybinds.FallbackHugRejectKey))
                 {
                     RejectIncomingKiss();
                 }
@@ -83,12 +83,12 @@ namespace CatPatchspace
             }
 
             // With no kiss key bound, no request can be sent.
-            if (!CatPatchKeybinds.IsBound("cat_patch_kiss"))
+            if (!CatPatchKeybinds.IsBound(CatPatchKeybinds.KissAction))
             {
                 return;
             }
 
-            if (!CatPatchKeybinds.GetKeyDown("cat_patch_kiss", KeyCode.None))
+            if (!CatPatchKeybinds.GetKeyDown(CatPatchKeybinds.KissAction, KeyCode.None))
             {
                 return;
             }

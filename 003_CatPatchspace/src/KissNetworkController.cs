@@ -403,7 +403,7 @@ namespace CatPatchspace
             _pendingClientRequest = null;
             // A player without a bound kiss key could never accept. The host is told right away so
             // the requester gets a notice instead of waiting 8 seconds.
-            if (!CatPatchKeybinds.IsBound("cat_patch_kiss"))
+            if (!CatPatchKeybinds.IsBound(CatPatchKeybinds.KissAction))
             {
                 SendKissUnavailable(requesterClientId);
                 return;
@@ -413,9 +413,9 @@ namespace CatPatchspace
 
             HugController.ShowLocalMessage(
                 _promptState.RequesterName + " wants to kiss. Press " +
-                CatPatchKeybinds.GetBindName("cat_patch_kiss", KeyCode.None) +
+                CatPatchKeybinds.GetBindName(CatPatchKeybinds.KissAction, KeyCode.None) +
                 " to accept or " +
-                CatPatchKeybinds.GetBindName("cat_patch_reject_hug", KeyCode.J) +
+                CatPatchKeybinds.GetBindName(CatPatchKeybinds.HugRejectAction, CatPatchKeybinds.FallbackHugRejectKey) +
                 " to reject.");
         }
 
